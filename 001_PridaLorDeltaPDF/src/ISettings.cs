@@ -2,7 +2,7 @@ namespace PridaLor.DeltaPDF
 {
     /// <summary>
     /// Every value is addressed by a section and a property name, and the local flag is passed on
-    /// each call rather than set once, so one instance serves both stores.
+    /// each call rather than set once, so one instance serves both stores. Left out, local is false.
     /// </summary>
     public interface ISettings
     {
@@ -10,26 +10,26 @@ namespace PridaLor.DeltaPDF
 
         bool IsNetworkWriteable { get; }
 
-        void PutInt(string SectionName, string PropertyName, int Value, bool local);
+        void PutInt(string SectionName, string PropertyName, int Value, bool local = false);
 
         void PutLong(string SectionName, string PropertyName, long Value, bool local);
 
-        void PutString(string SectionName, string PropertyName, string Value, bool local);
+        void PutString(string SectionName, string PropertyName, string Value, bool local = false);
 
-        void PutBool(string SectionName, string PropertyName, bool Value, bool local);
+        void PutBool(string SectionName, string PropertyName, bool Value, bool local = false);
 
         void PutBytes(string SectionName, string PropertyName, byte[] Value, bool local);
-        void PutDouble(string SectionName, string PropertyName, double Value, bool local);
+        void PutDouble(string SectionName, string PropertyName, double Value, bool local = false);
 
-        int GetInt(string SectionName, string PropertyName, int DefaultValue, bool local);
+        int GetInt(string SectionName, string PropertyName, int DefaultValue, bool local = false);
 
         long GetLong(string SectionName, string PropertyName, long DefaultValue, bool local);
 
-        string GetString(string SectionName, string PropertyName, string DefaultValue, bool local);
+        string GetString(string SectionName, string PropertyName, string DefaultValue, bool local = false);
 
-        bool GetBool(string SectionName, string PropertyName, bool DefaultValue, bool local);
+        bool GetBool(string SectionName, string PropertyName, bool DefaultValue = false, bool local = false);
 
         byte[] GetBytes(string SectionName, string PropertyName, byte[] DefaultValue, bool local);
-        double GetDouble(string SectionName, string PropertyName, double DefaultValue, bool local);
+        double GetDouble(string SectionName, string PropertyName, double DefaultValue, bool local = false);
     }
 }

@@ -498,7 +498,7 @@ namespace PridaLor.DeltaPDF
             var pageResults = results.Where(c => c.Pages != null).SelectMany(c => c.Pages).ToArray();
             if (string.Compare(Path.GetExtension(opts.Output), ".dpdf", true) == 0)
             {
-                return SaveResultsAsDPDF(results, opts, processor);
+                return SaveResultsAsDPDF(results, opts.Output, processor);
             }
             else if (string.Compare(Path.GetExtension(opts.Output), ".pdf", true) == 0)
             {
@@ -526,10 +526,9 @@ namespace PridaLor.DeltaPDF
                         // disposes the page's own images.
                         System.Drawing.Bitmap[] comparisonImages = pageResult.ComparisonImages.ToArray();
                         // Layers are named by position: 0 Background, 1 Added, 2 Deleted, 3
-                        // Unchanged. Index 4 is Clouds when there are six images and Markup
-                        // otherwise, and index 5 is Markup. More than six images would run past
-                        // this table.
-                        string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", comparisonImages.Length == 6 ? "Clouds" : "Markup", "Markup" };
+                        // Unchanged, 4 Markup and, with six images, 5 Clouds. More than six
+                        // images would run past this table.
+                        string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
                         // A page with a single image is always flattened, so a one-image page
                         // never gets an optional content group.
                         if (opts.NoLayers || comparisonImages.Length == 1)
@@ -692,7 +691,7 @@ namespace PridaLor.DeltaPDF
                             flatLayer.SetResolution(comparisonImages[0].HorizontalResolution, comparisonImages[0].VerticalResolution);
                             using (Graphics g = Graphics.FromImage(flatLayer))
                             {
-                                string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", comparisonImages.Length == 6 ? "Clouds" : "Markup", "Markup" };
+                                string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
                                 for (int ji = 0; ji < comparisonImages.Length; ji++)
                                 {
                                     if (!opts.ShowHighlights && names[ji] == "Clouds")
@@ -811,7 +810,7 @@ namespace PridaLor.DeltaPDF
                             pdfPage.Height = pageResult.Height;
 
                             System.Drawing.Bitmap[] comparisonImages = pageResult.ComparisonImages.ToArray();
-                            string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", comparisonImages.Length == 6 ? "Clouds" : "Markup", "Markup" };
+                            string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
                             if (opts.NoLayers || comparisonImages.Length == 1)
                             {
                                 // Flatten the layers out !
@@ -897,7 +896,7 @@ namespace PridaLor.DeltaPDF
                                 flatLayer.SetResolution(comparisonImages[0].HorizontalResolution, comparisonImages[0].VerticalResolution);
                                 using (Graphics g = Graphics.FromImage(flatLayer))
                                 {
-                                    string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", comparisonImages.Length == 6 ? "Clouds" : "Markup", "Markup" };
+                                    string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
                                     for (int i = 0; i < comparisonImages.Length; i++)
                                     {
                                         if (!opts.ShowHighlights && names[i] == "Clouds")
@@ -952,12 +951,12 @@ namespace PridaLor.DeltaPDF
         /// Writes a zip bundle holding the page image files of checked pages and a manifest.json
         /// describing the processor settings and all comparisons.
         /// </summary>
-        private int SaveResultsAsDPDF(System.Collections.Generic.IEnumerable<ComparisonResults> results, Options opts, IProcessor processor)
+        public static int SaveResultsAsDPDF(System.Collections.Generic.IEnumerable<ComparisonResults> results, string output, IProcessor processor)
         {
             try
             {
                 // File.Create truncates any existing bundle at Output.
-                using (FileStream stream = File.Create(opts.Output))
+                using (FileStream stream = File.Create(output))
                 {
                     using (var archive = ZipArchive.Create())
                     {
@@ -1014,7 +1013,7 @@ namespace PridaLor.DeltaPDF
 
                         GUI.SaveBundleInfo highlightsInfo = new GUI.SaveBundleInfo()
                         {
-                            Version = "1.1",
+                            Version = GUI.SaveBundleInfo.CurrentVersion,
                             ProcessorName = processor.ShortName,
                             First = processor.First,
                             Second = processor.Second,

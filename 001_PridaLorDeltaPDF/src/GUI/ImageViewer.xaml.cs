@@ -883,15 +883,7 @@ namespace PridaLor.DeltaPDF.GUI {
     /// to the end.
     /// </summary>
     private bool CheckForAnyBits(System.Drawing.Bitmap bitmap) {
-      using (var l1 = new LockBitmap(bitmap)) {
-        for (int y = 0; y < bitmap.Height; ++y) {
-          for (int x = 0; x < bitmap.Width; ++x) {
-            var bitmapPixel = l1.GetPixel(x, y);
-            if (bitmapPixel.A != 0) return true;
-          }
-        }
-      }
-      return false;
+      return Results.CheckForAnyBits(bitmap);
     }
 
     /// <summary>

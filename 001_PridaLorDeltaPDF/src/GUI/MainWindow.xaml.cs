@@ -14,7 +14,6 @@ using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.IO;
 using System.Windows.Media.Effects;
-using TinyIpc.Messaging;
 using Squirrel;
 using System.Reflection;
 using System.Windows.Markup;
@@ -537,85 +536,7 @@ namespace PridaLor.DeltaPDF.GUI
 				return;
 			}
 
-			var filename = openDlg.FileName;
-			var loaded = false;
-
-			if (filename != null && File.Exists(filename))
-			{
-				// The bundle path is recorded before the manifest is read. This happens even if
-				// the manifest later proves missing or incompatible.
-				FileUtils.ZipFile = filename;
-
-				ZipArchive zippedinputfile = ZipArchive.Open(filename);
-				// The manifest must sit at the archive root under exactly this name. The match is
-				// case-sensitive.
-				var info = zippedinputfile.Entries.FirstOrDefault(ent => ent.Key == "manifest.json");
-
-				if (info != null)
-				{
-					var serializer = new Newtonsoft.Json.JsonSerializer();
-
-					using (var stream = new StreamReader(info.OpenEntryStream()))
-					using (var jsonTextReader = new JsonTextReader(stream))
-					{
-						var bundleinfo = serializer.Deserialize<SaveBundleInfo>(jsonTextReader);
-
-						if (Helpers.VersionHelper.IsDpdfVersionCompatible(bundleinfo.Version) == false)
-						{
-							var message = "Version of the \".dpdf\" file is not supported." +
-							              "\r\nFile version: " + bundleinfo.Version +
-							              "\r\nSupported versions:" +
-							              "\r\n" + string.Join("\r\n", Helpers.VersionHelper.SupportedDpdfVersions);
-
-							MessageBox.Show(message, "Compatibility Check", MessageBoxButton.OK, MessageBoxImage.Error);
-						}
-						else
-						{
-							App.resultswindow = App.Container.GetExport<IResultsWindow>().Value;
-
-							var processor = App.Container.GetExports<IProcessor>().FirstOrDefault(h => h.Value.ShortName == bundleinfo.ProcessorName);
-
-							if (processor != null)
-							{
-								App.resultswindow.ToDo = processor.Value;
-								App.resultswindow.ToDo.First = bundleinfo.First;
-								App.resultswindow.ToDo.Second = bundleinfo.Second;
-								App.resultswindow.ToDo.Invert = bundleinfo.Invert;
-								App.resultswindow.ToDo.DoHighlight = bundleinfo.DoHighlight;
-							}
-
-							foreach (var results in bundleinfo.Comparisons)
-							{
-								if (results.Pages != null)
-								{
-									foreach (var page in results.Pages)
-									{
-										// Each page is given a link back to its comparison after
-										// deserialising. Comparisons without pages are skipped.
-										page.Results = results;
-									}
-								}
-							}
-
-							App.resultswindow.Comparisons = bundleinfo.Comparisons;
-							App.resultswindow.ResultsMode = true;
-							loaded = true;
-						}
-					}
-				}
-
-				zippedinputfile.Dispose();
-			}
-
-			// A missing file, a missing manifest or an unsupported version all still open an empty
-			// results window in results mode.
-			if (loaded == false)
-			{
-				App.resultswindow = App.Container.GetExport<IResultsWindow>().Value;
-				App.resultswindow.ResultsMode = true;
-			}
-
-			App.resultswindow.ShowDialog();
+			App.ReOpenNewBundleInResultWindow(openDlg.FileName);
 		}
 
 		#region INotifyPropertyChanged

@@ -1,7 +1,7 @@
 namespace PridaLor.DeltaPDF.GUI
 {
     /// <summary>
-    /// Unlike MouseHandlingMode there is no None entry, so Pan is the zero default.
+    /// None comes last, so Pan stays the zero default.
     /// </summary>
     public enum ZoomMode
     {
@@ -11,5 +11,6 @@ namespace PridaLor.DeltaPDF.GUI
         Erase,
         Text,
         Shift,
+        None,
     }
 }

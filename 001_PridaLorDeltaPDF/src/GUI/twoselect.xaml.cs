@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Input;
-using PridaLor.DeltaPDF.Utility;
 
 namespace PridaLor.DeltaPDF.GUI
 {

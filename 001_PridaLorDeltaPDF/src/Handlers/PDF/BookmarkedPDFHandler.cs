@@ -176,65 +176,7 @@ namespace PridaLor.DeltaPDF.Handlers.PDF
             {
                 var page = doc.Pages[pagenum];
                 var bmp32 = page.ConvertToImage((double)dpi);
-                var rect = new Rectangle(0, 0, bmp32.Width, bmp32.Height);
-                // Locking as Format32bppArgb fixes the byte order to B, G, R, A for every pixel.
-                var bmpdata = bmp32.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                var stride = bmpdata.Stride;
-                var height = bmpdata.Height;
-                var ptr = (byte*)bmpdata.Scan0;
-                var bitmap = new Bitmap(rect.Width, rect.Height, PixelFormat.Format1bppIndexed);
-                var bmdata2 = bitmap.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
-                var savedstride = bmdata2.Stride;
-                var height2 = bmdata2.Height;
-                var outptr = (byte*)bmdata2.Scan0;
-
-                int savedindex = 0;
-                int rowoffset = 0;
-                byte bw = 0;
-                int bitsleft = 128;
-                int h = rect.Height;
-                int w = rect.Width;
-                // The threshold applies to R+G+B, which ranges from 0 to 765. With the default
-                // 725, a pixel of 242,242,242 sums to 726 and turns white.
-                int threshold = Settings.GetInt("General", "LuminanceThreshold", 725);
-                for (int row = 0; row < h; row++)
-                {
-                    // Rows start at multiples of the stride because each buffer may pad its rows.
-                    rowoffset = row * bmpdata.Stride;
-                    savedindex = row * bmdata2.Stride;
-                    bw = 0;
-                    // bitsleft masks the current bit, most significant first, so the first pixel
-                    // of a byte lands in bit 7.
-                    bitsleft = 128;
-                    for (int col = 0; col < w; col++)
-                    {
-                        // A set bit picks palette entry 1, which is white in the default palette.
-                        // Each byte starts at zero, so unset bits stay black.
-                        if (ptr[rowoffset + 0] + ptr[rowoffset + 1] + ptr[rowoffset + 2] > threshold)
-                            bw += (byte)bitsleft;
-                        if (bitsleft == 1)
-                        {
-                            outptr[savedindex] = bw;
-                            ++savedindex;
-                            bw = 0;
-                            bitsleft = 128;
-                        }
-                        else
-                        {
-                            bitsleft >>= 1;
-                        }
-                        rowoffset += 4;
-                    }
-                    // Writes the partial last byte. For example, width 10 leaves 2 pixels followed
-                    // by 6 zero bits.
-                    if (bitsleft != 128)
-                        outptr[savedindex] = bw;
-                }
-                // Both locks are released before the bitmaps are returned.
-                bmp32.UnlockBits(bmpdata);
-                bitmap.UnlockBits(bmdata2);
-                bitmap.SetResolution(dpi, dpi);
-                return new BitmapPair(bitmap, bmp32);
+                return new BitmapPair(BitmapComparer.GetBWImageFromColorImage(bmp32, Settings.GetInt("General", "LuminanceThreshold", 725), dpi), bmp32);
             }
         }
     }
