@@ -63,25 +63,22 @@ namespace O2S.Components.PDFRender4NET
 
                 // pdfium leaves empty areas transparent: each BGRA pixel is laid over white. A
                 // rounded-up size leaves at most one white column or row at the edge.
-                var pixels = new byte[width * height * 4];
-                for (int i = 0; i < pixels.Length; i++)
-                    pixels[i] = 255;
-                for (int row = 0; row < Math.Min(height, renderedheight); row++)
-                {
-                    for (int col = 0; col < Math.Min(width, renderedwidth); col++)
-                    {
-                        int src = (row * renderedwidth + col) * 4;
-                        int dst = (row * width + col) * 4;
-                        int alpha = rendered[src + 3];
-                        for (int c = 0; c < 3; c++)
-                            pixels[dst + c] = (byte)((rendered[src + c] * alpha + 255 * (255 - alpha) + 127) / 255);
-                    }
-                }
-
                 var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                 var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                var line = new byte[width * 4];
                 for (int row = 0; row < height; row++)
-                    Marshal.Copy(pixels, row * width * 4, data.Scan0 + row * data.Stride, width * 4);
+                {
+                    for (int i = 0; i < line.Length; i++)
+                        line[i] = 255;
+                    for (int col = 0; row < renderedheight && col < Math.Min(width, renderedwidth); col++)
+                    {
+                        int src = (row * renderedwidth + col) * 4;
+                        int alpha = rendered[src + 3];
+                        for (int c = 0; c < 3; c++)
+                            line[col * 4 + c] = (byte)((rendered[src + c] * alpha + 255 * (255 - alpha) + 127) / 255);
+                    }
+                    Marshal.Copy(line, 0, data.Scan0 + row * data.Stride, line.Length);
+                }
                 bitmap.UnlockBits(data);
                 bitmap.SetResolution((float)dpi, (float)dpi);
                 return bitmap;
