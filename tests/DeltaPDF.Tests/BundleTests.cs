@@ -42,7 +42,7 @@ namespace PridaLor.DeltaPDF.Tests
             Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(Path.Combine(FileUtils.LOCAL_TEMP, "page-1.png")));
 
             FileUtils.DeleteTemporaryBundleFiles(FileUtils.ZipFile);
-            Assert.False(keys.Any(k => File.Exists(Path.Combine(FileUtils.LOCAL_TEMP, k))));
+            Assert.DoesNotContain(keys, k => File.Exists(Path.Combine(FileUtils.LOCAL_TEMP, k)));
             Assert.Equal(new byte[] { 1, 2, 3 }, FileUtils.ReadAllBytes("zip://page-1.png"));
         }
 
