@@ -2,22 +2,20 @@
 // reflection with a bare type name, so it is compiled into DeltaPDF. It always answers unlicensed;
 // nothing passes it.
 using System;
-using System.Collections.Generic;
 
 namespace PridaLor
 {
     public static class Licensing
     {
-        private static readonly Dictionary<string, string> entries = new Dictionary<string, string>();
-
+        /// <summary>
+        /// The product's details change nothing here: no licence is ever found.
+        /// </summary>
         public static void InitializeWithPridaLorTemplate()
         {
-            entries.Clear();
         }
 
         public static void ReplaceEntry(string name, string value)
         {
-            entries[name] = value;
         }
 
         /// <summary>
