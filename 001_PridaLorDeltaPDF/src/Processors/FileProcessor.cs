@@ -1367,7 +1367,7 @@ namespace PridaLor.DeltaPDF.Processors
             for(int resIndex = 0; resIndex < results.Count; ++resIndex)
             {
                 var result = results[resIndex];
-                for (int pgIndex = 0; pgIndex < result.Pages.Count; ++pgIndex)
+                for (int pgIndex = 0; result.Pages != null && pgIndex < result.Pages.Count; ++pgIndex)
                 {
                     var pageResult = result.Pages[pgIndex];
                     if (pageResult.ShouldReprocess)
@@ -1402,7 +1402,7 @@ namespace PridaLor.DeltaPDF.Processors
                     FirstFileName = Path.GetFileName(result.FirstName),
                     SecondFileName = Path.GetFileName(result.SecondName),
                 });
-                for (int pgIndex = 0; pgIndex < result.Pages.Count; ++pgIndex)
+                for (int pgIndex = 0; result.Pages != null && pgIndex < result.Pages.Count; ++pgIndex)
                 {
                     var pageResult = result.Pages[pgIndex];
                     if (pageResult.ShouldReprocess)
