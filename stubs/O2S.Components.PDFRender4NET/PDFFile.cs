@@ -57,7 +57,9 @@ namespace O2S.Components.PDFRender4NET
             // The small excess keeps Docnet's truncation from losing a pixel to rounding error.
             using (var reader = GetReader(dpi / 72.0 * (1 + 1e-9)).GetPageReader(page))
             {
-                var rendered = reader.GetImage(RenderFlags.RenderAnnotations);
+                // No render flags: with RenderAnnotations Docnet sets up a form-fill environment
+                // whose callbacks pdfium reads after they are freed, when the document is closed.
+                var rendered = reader.GetImage();
                 var renderedwidth = reader.GetPageWidth();
                 var renderedheight = reader.GetPageHeight();
 

@@ -68,7 +68,7 @@ namespace PridaLor.DeltaPDF.Tests
             }
         }
 
-        static PdfPage AddPage(PdfDocument document, double width, double height, XRect ink)
+        internal static PdfPage AddPage(PdfDocument document, double width, double height, XRect ink)
         {
             var page = document.AddPage();
             page.Width = XUnit.FromPoint(width);
