@@ -1298,6 +1298,7 @@ namespace PridaLor.DeltaPDF.GUI {
       if (!filename.StartsWith("zip://")) {
         File.WriteAllBytes(filename, msbytes);
       } else {
+        Directory.CreateDirectory(FileUtils.LOCAL_TEMP);
         File.WriteAllBytes(Path.Combine(FileUtils.LOCAL_TEMP, Path.GetFileName(filename.Substring("zip://".Length))), msbytes);
       }
       return ms;
