@@ -1,5 +1,9 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Resources;
+using Newtonsoft.Json;
+using PridaLor.DeltaPDF.GUI;
 using Xunit;
 
 namespace PridaLor.DeltaPDF.Tests
@@ -26,6 +30,19 @@ namespace PridaLor.DeltaPDF.Tests
 
             Assert.Contains("resources/deltapdf.ico", names);
             Assert.Contains("resources/large/document.png", names);
+        }
+
+        /// <summary>
+        /// The video help reads its topics from deltapdf_help.json beside the exe and opens on
+        /// "DeltaPDF Help" > "Introduction" > "Overview", showing that topic's text.
+        /// </summary>
+        [Fact]
+        public void VideoHelpOpensOnATopicWithText()
+        {
+            var json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "deltapdf_help.json"));
+            var root = new VideoViewer.HelpFile { SubHelp = JsonConvert.DeserializeObject<VideoViewer.HelpData>(json).HelpFiles };
+            var topic = new[] { "DeltaPDF Help", "Introduction", "Overview" }.Aggregate(root, (parent, name) => parent.SubHelp.Single(h => h.Name == name));
+            Assert.False(string.IsNullOrEmpty(topic.Text));
         }
     }
 }
