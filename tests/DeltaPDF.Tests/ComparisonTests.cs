@@ -10,6 +10,7 @@ using CommandLine;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
+using PridaLor.DeltaPDF.Helpers;
 using PridaLor.DeltaPDF.Helpers.Cmd;
 using PridaLor.DeltaPDF.Settings;
 using Xunit;
@@ -39,10 +40,10 @@ namespace PridaLor.DeltaPDF.Tests
         }
 
         /// <summary>
-        /// Runs the comparison as DoWork does once the licence is good, with verbose mode's events
-        /// written to events when it is given.
+        /// Runs the comparison as DoWork does once the licence is good, with what it writes to the
+        /// console (verbose mode's events, or else its log) in console.
         /// </summary>
-        static int Run(StringWriter events, params string[] args)
+        static int Run(StringWriter console, params string[] args)
         {
             var standalone = new Standalone();
             var container = new CompositionContainer(new AssemblyCatalog(typeof(Standalone).Assembly));
@@ -55,8 +56,9 @@ namespace PridaLor.DeltaPDF.Tests
             Standalone.Options options = null;
             Parser.Default.ParseArguments<Standalone.Options>(args).WithParsed(o => options = o);
             var output = Console.Out;
-            CommandLineToolEvent.ActivateEventReporting(events != null);
-            Console.SetOut(events ?? output);
+            Console.SetOut(console);
+            CommandLineToolEvent.ActivateEventReporting(options.VerboseMode);
+            LogHelper.ActivateConsoleLog(!options.VerboseMode);
             try
             {
                 return (int)typeof(Standalone).GetMethod("RunOptionsAndReturnExitCode", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(standalone, new object[] { options });
@@ -65,6 +67,7 @@ namespace PridaLor.DeltaPDF.Tests
             {
                 Console.SetOut(output);
                 CommandLineToolEvent.ActivateEventReporting(false);
+                LogHelper.ActivateConsoleLog(false);
             }
         }
 
@@ -88,7 +91,7 @@ namespace PridaLor.DeltaPDF.Tests
         public void ComparingTwoFilesWritesALayerPerImageAndABookmarkPerPage()
         {
             var output = Path.Combine(folder, "out.pdf");
-            Assert.Equal(0, Run(null, "-o", Write("a.pdf", 0, 0, 0), "-m", Write("b.pdf", 0, 100, 0), "--output", output));
+            Assert.Equal(0, Run(new StringWriter(), "-o", Write("a.pdf", 0, 0, 0), "-m", Write("b.pdf", 0, 100, 0), "--output", output));
 
             using (var result = PdfReader.Open(output, PdfDocumentOpenMode.Import))
             {
@@ -96,7 +99,8 @@ namespace PridaLor.DeltaPDF.Tests
                 Assert.Equal(new[] { "a : Page 1", "a : Page 2", "a : Page 3" }, result.Outlines.Select(o => o.Title));
                 var layers = result.Internals.Catalog.Elements.GetDictionary("/OCProperties").Elements.GetArray("/OCGs").Elements
                     .Select(l => ((PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)l).Value).Elements.GetString("/Name"));
-                Assert.Equal(new[] { "Background", "Added", "Deleted", "Unchanged" }.Select(l => "Page 2 - " + l), layers.Where(l => l.StartsWith("Page 2")));
+                // Pages 1 and 3 are the same, so each is one flat image with no layers.
+                Assert.Equal(new[] { "Background", "Added", "Deleted", "Unchanged" }.Select(l => "Page 2 - " + l), layers);
             }
         }
 
@@ -169,7 +173,7 @@ namespace PridaLor.DeltaPDF.Tests
             var a = Write("a.pdf", 0, 0, 0);
             var b = Write("b.pdf", 0, 0, 0);
             for (int i = 0; i < 5; i++)
-                Assert.Equal(0, Run(null, "-o", a, "-m", b, "--output", Path.Combine(folder, "out.pdf"), "--highlightchanges"));
+                Assert.Equal(0, Run(new StringWriter(), "-o", a, "-m", b, "--output", Path.Combine(folder, "out.pdf"), "--highlightchanges"));
         }
     }
 }
