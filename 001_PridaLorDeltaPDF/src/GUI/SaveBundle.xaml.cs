@@ -16,7 +16,7 @@ namespace PridaLor.DeltaPDF.GUI
 
         public ObservableCollection<ComparisonResults> Comparisons { get; set; }
 
-        // A dependency property, so that the title's binding shows the name set after construction.
+        // A dependency property, so that the window's {Binding Filename} shows the name set after construction.
         public static readonly DependencyProperty FilenameProperty = DependencyProperty.Register(nameof(Filename), typeof(string), typeof(SaveBundle));
 
         public string Filename { get => (string)GetValue(FilenameProperty); set => SetValue(FilenameProperty, value); }
