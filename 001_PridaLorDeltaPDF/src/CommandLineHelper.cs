@@ -92,6 +92,9 @@ namespace PridaLor.DeltaPDF
 
             process.Start();
             process.BeginOutputReadLine();
+            // The error stream is read too, and dropped, so that a tool writing more to it than
+            // the pipe holds does not block.
+            process.BeginErrorReadLine();
             // Blocks the caller. The parameterless overload also waits until the redirected output
             // is drained, so every event has been handled before the collection reference is
             // dropped below.
@@ -124,6 +127,9 @@ namespace PridaLor.DeltaPDF
             {
                 error = new ErrorModel { Description = "Unknown error", Details = string.Format("Process finished with code \"{0}\"", process.ExitCode) };
             }
+            // The exit code has been read, so the process's handle and streams are released.
+            process.Dispose();
+            process = null;
 
             // Null when no error was recorded.
             return error;
