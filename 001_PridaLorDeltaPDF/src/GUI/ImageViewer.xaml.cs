@@ -359,7 +359,8 @@ namespace PridaLor.DeltaPDF.GUI {
     private bool IsMarkupMode(ZoomMode mode) => mode != ZoomMode.None && mode != ZoomMode.Zoom;
 
     private void SetMouseMode(ZoomMode mode) {
-      if (!IsMarkupMode(mode)) PreviousZoomMode = CurrentZoomMode;
+      // Entering a markup mode from a zoom mode remembers that zoom mode, for InZoomMode to return to.
+      if (IsMarkupMode(mode) && !IsMarkupMode(CurrentZoomMode)) PreviousZoomMode = CurrentZoomMode;
       if (!IsMarkupMode(mode)) CurrentZoomMode = PreviousZoomMode;
       else CurrentZoomMode = mode;
     }
@@ -1010,6 +1011,8 @@ namespace PridaLor.DeltaPDF.GUI {
           default:
             break;
         }
+      }).ContinueWith(t => {
+        if (t.IsFaulted) System.Windows.MessageBox.Show("There was an error during export.\r\nError: " + t.Exception.InnerException.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
         IsBusy = false;
       });
     }
@@ -1033,20 +1036,24 @@ namespace PridaLor.DeltaPDF.GUI {
         var entries = FileUtils.ExtractEntryKeysFromZipFile(FileUtils.ZipFile);
         if (entries != null && entries.Count() > 0) {
           var fileStreams = new List<Stream>();
-          // create a new zip file and save the files in there
-          using (var archive = ZipArchive.Create()) {
-            foreach (var entry in entries) {
-              var entryStream = File.OpenRead(Path.Combine(FileUtils.LOCAL_TEMP, entry));
-              archive.AddEntry(entry, entryStream);
-              fileStreams.Add(entryStream);
+          // create a new zip file and save the files in there; the streams are closed even when
+          // an entry is missing or the write fails
+          try {
+            using (var archive = ZipArchive.Create()) {
+              foreach (var entry in entries) {
+                var entryStream = File.OpenRead(Path.Combine(FileUtils.LOCAL_TEMP, entry));
+                archive.AddEntry(entry, entryStream);
+                fileStreams.Add(entryStream);
+              }
+              var fileStream = File.Create(zipFilePath);
+              fileStreams.Add(fileStream);
+              archive.SaveTo(fileStream);
+              fileStream.Flush();
             }
-            var fileStream = File.Create(zipFilePath);
-            archive.SaveTo(fileStream);
-            fileStream.Flush();
-            fileStreams.Add(fileStream);
-          }
-          foreach (var fileStream in fileStreams) {
-            fileStream.Close();
+          } finally {
+            foreach (var fileStream in fileStreams) {
+              fileStream.Close();
+            }
           }
           SavePath = zipFilePath;
         }
@@ -1095,20 +1102,24 @@ namespace PridaLor.DeltaPDF.GUI {
         var entries = FileUtils.ExtractEntryKeysFromZipFile(FileUtils.ZipFile);
         if (entries != null && entries.Count() > 0) {
           var fileStreams = new List<Stream>();
-          // create a new zip file and save the files in there
-          using (var archive = ZipArchive.Create()) {
-            foreach (var entry in entries) {
-              var entryStream = File.OpenRead(Path.Combine(FileUtils.LOCAL_TEMP, entry));
-              archive.AddEntry(entry, entryStream);
-              fileStreams.Add(entryStream);
+          // create a new zip file and save the files in there; the streams are closed even when
+          // an entry is missing or the write fails
+          try {
+            using (var archive = ZipArchive.Create()) {
+              foreach (var entry in entries) {
+                var entryStream = File.OpenRead(Path.Combine(FileUtils.LOCAL_TEMP, entry));
+                archive.AddEntry(entry, entryStream);
+                fileStreams.Add(entryStream);
+              }
+              var fileStream = File.Create(zipFilePath);
+              fileStreams.Add(fileStream);
+              archive.SaveTo(fileStream);
+              fileStream.Flush();
             }
-            var fileStream = File.Create(zipFilePath);
-            archive.SaveTo(fileStream);
-            fileStream.Flush();
-            fileStreams.Add(fileStream);
-          }
-          foreach (var fileStream in fileStreams) {
-            fileStream.Close();
+          } finally {
+            foreach (var fileStream in fileStreams) {
+              fileStream.Close();
+            }
           }
           SavePath = zipFilePath;
         }
@@ -1306,7 +1317,8 @@ namespace PridaLor.DeltaPDF.GUI {
 
     /// <summary>
     /// Writes the edited layers to disk and swaps in a fresh GDI+ bitmap for each, so print and
-    /// export see the edits. A shift changes the Deleted and Unchanged layers (2 and 3); other
+    /// export see the edits. Each bitmap reads from its own copy of the bytes, since GDI+ needs
+    /// its stream for the bitmap's lifetime. A shift changes the Deleted and Unchanged layers (2 and 3); other
     /// edits change the markup layer (4).
     /// </summary>
     void Timer_Tick(object sender, EventArgs e) {
@@ -1315,19 +1327,19 @@ namespace PridaLor.DeltaPDF.GUI {
         using (var ms = SaveLayerToFile(DeletedLayer, bitmapfilenames[2])) {
           CurrentBitmaps[2].Dispose();
           ms.Position = 0;
-          CurrentBitmaps[2] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
+          CurrentBitmaps[2] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(new MemoryStream(ms.ToArray()));
         }
         using (var ms = SaveLayerToFile(UnchangedLayer, bitmapfilenames[3])) {
           CurrentBitmaps[3].Dispose();
           ms.Position = 0;
-          CurrentBitmaps[3] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
+          CurrentBitmaps[3] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(new MemoryStream(ms.ToArray()));
         }
       } else {
         int i = 4;
         using (var ms = SaveLayerToFile(MarkupLayer, bitmapfilenames[i])) {
           CurrentBitmaps[i].Dispose();
           ms.Position = 0;
-          CurrentBitmaps[i] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
+          CurrentBitmaps[i] = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(new MemoryStream(ms.ToArray()));
         }
       }
     }
