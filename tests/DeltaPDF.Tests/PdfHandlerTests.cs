@@ -160,6 +160,31 @@ namespace PridaLor.DeltaPDF.Tests
         }
 
         [Fact]
+        public void BookmarkedHandlerHasNoImageForABookmarkWithoutAGoToAction()
+        {
+            var path = Path.Combine(folder, "link.pdf");
+            using (var document = new PdfDocument())
+            {
+                document.Outlines.Add("Page", AddPage(document, 200, 100, new XRect(0, 0, 50, 50)));
+                // A link to a web page: no go-to action.
+                var link = new PdfOutline { Title = "Link" };
+                document.Outlines.Add(link);
+                var action = new PdfDictionary(document);
+                action.Elements["/S"] = new PdfName("/URI");
+                action.Elements["/URI"] = new PdfString("https://example.org/");
+                link.Elements["/A"] = action;
+                document.Save(path);
+            }
+            using (var token = bpdf.GetFileToken(path))
+            {
+                Assert.Equal(2, bpdf.GetNumberOfPages(token));
+                using (var image = bpdf.GetPageImage(token, 0, 0, 0))
+                    Assert.Equal(new Size(833, 417), image.Size);
+                Assert.Null(bpdf.GetPageImage(token, 1, 0, 0));
+            }
+        }
+
+        [Fact]
         public void BookmarkedHandlerRefusesAPdfWithoutBookmarks()
         {
             Assert.False(bpdf.CanHandleFile(plain));

@@ -138,9 +138,13 @@ namespace PridaLor.DeltaPDF.Handlers.PDF
             // pagenum picks a top-level bookmark, and the page rendered is its go-to target.
             var bm = (token as PDFDocument).Bookmarks[pagenum];
             var action = bm.Action as PDFGoToAction;
+            // A bookmark without a go-to action has no page, so there is no image.
+            if (action == null)
+                return null;
             var thepage = action.Destination.Page;
             var dpi = (float)Settings.GetDouble(SECTION_NAME, "DPI", DEFAULT_DPI);
-            return new Bitmap(thepage.ConvertToImage(dpi));
+            using (var image = thepage.ConvertToImage(dpi))
+                return new Bitmap(image);
         }
 
         /// <summary>
@@ -162,10 +166,13 @@ namespace PridaLor.DeltaPDF.Handlers.PDF
                     {
                         bitmap.SetResolution(dpi, dpi);
                         gr.Clear(Color.White);
-                        var sf = new StringFormat();
-                        sf.Alignment = StringAlignment.Center;
-                        sf.LineAlignment = StringAlignment.Center;
-                        gr.DrawString("Missing", new Font("Segoe UI", 500, System.Drawing.FontStyle.Regular), Brushes.Black, new RectangleF(0, 0, width, height), sf);
+                        using (var sf = new StringFormat())
+                        using (var font = new Font("Segoe UI", 500, System.Drawing.FontStyle.Regular))
+                        {
+                            sf.Alignment = StringAlignment.Center;
+                            sf.LineAlignment = StringAlignment.Center;
+                            gr.DrawString("Missing", font, Brushes.Black, new RectangleF(0, 0, width, height), sf);
+                        }
                     }
                     // The placeholder has no colour image, so the second item is null. The clone
                     // outlives the disposed bitmap.

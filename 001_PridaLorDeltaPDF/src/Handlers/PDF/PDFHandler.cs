@@ -66,7 +66,8 @@ namespace PridaLor.DeltaPDF.Handlers.PDF
         {
             var file = token as PDFFile;
             var dpi = (float)Settings.GetDouble(SECTION_NAME, "DPI", DEFAULT_DPI);
-            return new Bitmap(file.GetPageImage(page, dpi));
+            using (var image = file.GetPageImage(page, dpi))
+                return new Bitmap(image);
         }
 
         public BitmapPair GetPageImageBW(object token, int page, float defaultwidth, float defaultheight)
@@ -84,17 +85,22 @@ namespace PridaLor.DeltaPDF.Handlers.PDF
                     {
                         bitmap.SetResolution(dpi, dpi);
                         gr.Clear(Color.White);
-                        var sf = new StringFormat();
-                        sf.Alignment = StringAlignment.Center;
-                        sf.LineAlignment = StringAlignment.Center;
-                        gr.DrawString("Missing", new Font("Segoe UI", 500, System.Drawing.FontStyle.Regular), Brushes.Black, new RectangleF(0, 0, width, height), sf);
+                        using (var sf = new StringFormat())
+                        using (var font = new Font("Segoe UI", 500, System.Drawing.FontStyle.Regular))
+                        {
+                            sf.Alignment = StringAlignment.Center;
+                            sf.LineAlignment = StringAlignment.Center;
+                            gr.DrawString("Missing", font, Brushes.Black, new RectangleF(0, 0, width, height), sf);
+                        }
                     }
                     return new BitmapPair(bitmap.Clone(new Rectangle(0, 0, width, height), System.Drawing.Imaging.PixelFormat.Format1bppIndexed), null);
                 }
             }
             else
             {
-                var bmp32 = new Bitmap(doc.GetPageImage(page, (double)dpi));
+                Bitmap bmp32;
+                using (var rendered = doc.GetPageImage(page, (double)dpi))
+                    bmp32 = new Bitmap(rendered);
                 // Stamps the configured DPI on the colour image so it matches the dpi passed for
                 // the 1-bit image.
                 if(bmp32.HorizontalResolution != dpi || bmp32.VerticalResolution != dpi )
