@@ -800,6 +800,10 @@ namespace PridaLor.DeltaPDF
             other.OriginalPageIndex1 = ix;
             var fn = OriginalImageFilename;
             var fn2 = other.OriginalImageFilename;
+            // The decoded caches are taken before the filenames change: a bound getter, run by
+            // the change notifications, refills each cache from its new file.
+            var isrc = _OriginalImageSource;
+            var isrc2 = other._OriginalImageSource;
             // Both fields are cleared before the swapped values go in, so each object raises its
             // change notifications even when the two pairs hold the same filename or image source.
             // A direct swap of equal values would pass the equality checks and raise nothing.
@@ -809,8 +813,6 @@ namespace PridaLor.DeltaPDF
             other.OriginalImageFilename = fn;
             // The decoded caches move along with the filenames, so neither pair has to decode its
             // new image again.
-            var isrc = _OriginalImageSource;
-            var isrc2 = other._OriginalImageSource;
             _OriginalImageSource = null;
             other._OriginalImageSource = null;
             _OriginalImageSource = isrc2;
