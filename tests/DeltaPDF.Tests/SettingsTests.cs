@@ -85,6 +85,22 @@ namespace PridaLor.DeltaPDF.Tests
         }
 
         [Fact]
+        public void WithAReadOnlyNetworkIniSavedValuesAreReadBackFromTheLocalIni()
+        {
+            var network = Directory.CreateDirectory(Path.Combine(folder, "network")).FullName;
+            File.WriteAllText(Path.Combine(network, "DeltaPDF.ini"), "[General]\nShared=5\n");
+            File.WriteAllText(descriptor, "<location>" + network + "</location>");
+            var settings = new GlobalSettings();
+            // Root writes through a read-only file, so the write test's outcome is set here.
+            typeof(GlobalSettings).GetProperty("IsNetworkWriteable").SetValue(settings, false);
+
+            settings.PutInt("General", "Mine", 7, false);
+            settings.PutInt("General", "Shared", 6, false);
+            Assert.Equal(7, settings.GetInt("General", "Mine", 0, false));
+            Assert.Equal(5, settings.GetInt("General", "Shared", 0, false));
+        }
+
+        [Fact]
         public void WithoutItsIniTheNetworkDescriptorIsIgnored()
         {
             File.WriteAllText(descriptor, "<location>" + Path.Combine(folder, "absent") + "</location>");

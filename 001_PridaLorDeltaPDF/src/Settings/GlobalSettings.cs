@@ -149,11 +149,11 @@ namespace PridaLor.DeltaPDF.Settings
 
         public int GetInt(string SectionName, string PropertyName, int DefaultValue, bool local)
         {
-            // Reads use the network INI whenever it exists and local is false, even when it is
-            // read-only. The local INI is then not consulted.
+            // Reads use the network INI whenever it exists and local is false. When it is
+            // read-only, writes went to the local INI, so a key it lacks is read from there.
             if (!local && IsNetworkIni)
             {
-                return _network.ReadInteger(SectionName, PropertyName, DefaultValue);
+                return _network.ReadInteger(SectionName, PropertyName, IsNetworkWriteable ? DefaultValue : _ini.ReadInteger(SectionName, PropertyName, DefaultValue));
             }
             return _ini.ReadInteger(SectionName, PropertyName, DefaultValue);
         }
@@ -162,7 +162,7 @@ namespace PridaLor.DeltaPDF.Settings
         {
             if (!local && IsNetworkIni)
             {
-                return _network.ReadLong(SectionName, PropertyName, DefaultValue);
+                return _network.ReadLong(SectionName, PropertyName, IsNetworkWriteable ? DefaultValue : _ini.ReadLong(SectionName, PropertyName, DefaultValue));
             }
             return _ini.ReadLong(SectionName, PropertyName, DefaultValue);
         }
@@ -171,7 +171,7 @@ namespace PridaLor.DeltaPDF.Settings
         {
             if (!local && IsNetworkIni)
             {
-                return _network.ReadString(SectionName, PropertyName, DefaultValue);
+                return _network.ReadString(SectionName, PropertyName, IsNetworkWriteable ? DefaultValue : _ini.ReadString(SectionName, PropertyName, DefaultValue));
             }
             return _ini.ReadString(SectionName, PropertyName, DefaultValue);
         }
@@ -180,7 +180,7 @@ namespace PridaLor.DeltaPDF.Settings
         {
             if (!local && IsNetworkIni)
             {
-                return _network.ReadBoolean(SectionName, PropertyName, DefaultValue);
+                return _network.ReadBoolean(SectionName, PropertyName, IsNetworkWriteable ? DefaultValue : _ini.ReadBoolean(SectionName, PropertyName, DefaultValue));
             }
             return _ini.ReadBoolean(SectionName, PropertyName, DefaultValue);
         }
@@ -190,7 +190,7 @@ namespace PridaLor.DeltaPDF.Settings
             if (!local && IsNetworkIni)
             {
                 // A null from the reader means there is no value, so the default is returned.
-                return _network.ReadByteArray(SectionName, PropertyName) ?? DefaultValue;
+                return _network.ReadByteArray(SectionName, PropertyName) ?? (IsNetworkWriteable ? null : _ini.ReadByteArray(SectionName, PropertyName)) ?? DefaultValue;
             }
             return _ini.ReadByteArray(SectionName, PropertyName) ?? DefaultValue;
         }
@@ -199,7 +199,7 @@ namespace PridaLor.DeltaPDF.Settings
         {
             if (!local && IsNetworkIni)
             {
-                return Convert.ToDouble(_network.ReadString(SectionName, PropertyName, DefaultValue.ToString()));
+                return Convert.ToDouble(_network.ReadString(SectionName, PropertyName, IsNetworkWriteable ? DefaultValue.ToString() : _ini.ReadString(SectionName, PropertyName, DefaultValue.ToString())));
             }
             return Convert.ToDouble(_ini.ReadString(SectionName, PropertyName, DefaultValue.ToString()));
         }
