@@ -901,6 +901,8 @@ namespace PridaLor.DeltaPDF
                                     {
                                         if (!opts.ShowHighlights && names[i] == "Clouds")
                                         { continue; }
+                                        if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                        { continue; }
                                         g.DrawImage(comparisonImages[i], 0, 0, flatLayer.Width, flatLayer.Height);
                                     }
                                 }
@@ -953,6 +955,8 @@ namespace PridaLor.DeltaPDF
         /// </summary>
         public static int SaveResultsAsDPDF(System.Collections.Generic.IEnumerable<ComparisonResults> results, string output, IProcessor processor)
         {
+            // Image streams are closed after the save, or in the catch below when it fails.
+            var streamsCreated = new List<Stream>();
             try
             {
                 // File.Create truncates any existing bundle at Output.
@@ -961,7 +965,6 @@ namespace PridaLor.DeltaPDF
                     using (var archive = ZipArchive.Create())
                     {
                         // Add images
-                        var streamsCreated = new List<Stream>();
                         // Only checked pages contribute image files. The manifest below still
                         // serialises every comparison.
                         var pageResults = results.Where(c => c.Pages != null).SelectMany(c => c.Pages).Where(p => p.Checked).ToArray();
@@ -1042,8 +1045,6 @@ namespace PridaLor.DeltaPDF
 
                         stream.Flush();
 
-                        // The image streams are closed only on success. If an exception is thrown
-                        // first, they stay open until finalisation.
                         streamsCreated.Apply(s => s.Close());
                     }
                 }
@@ -1051,6 +1052,7 @@ namespace PridaLor.DeltaPDF
             }
             catch (Exception e)
             {
+                streamsCreated.Apply(s => s.Close());
                 LogHelper.ReportError("Unable to save the results as a DPDF file.", e.ToString());
                 return 1;
             }

@@ -168,6 +168,42 @@ namespace PridaLor.DeltaPDF.Tests
         }
 
         [Fact]
+        public void BookmarksSharingATitleAreComparedByPosition()
+        {
+            var files = new[] { "a.pdf", "b.pdf" }.Select(name =>
+            {
+                var path = Path.Combine(folder, name);
+                using (var document = new PdfDocument())
+                {
+                    foreach (var left in new[] { 0, 100 })
+                        document.Outlines.Add("Sheet", PdfHandlerTests.AddPage(document, 300, 400, new XRect(left, 25, 50, 50)));
+                    document.Save(path);
+                }
+                return path;
+            }).ToArray();
+            var events = new StringWriter();
+            Assert.Equal(0, Run(events, "-o", files[0], "-m", files[1], "--output", Path.Combine(folder, "out.pdf"), "-v"));
+
+            var ignored = events.ToString().Split('\n').Where(l => l.StartsWith("{")).Select(CommandLineToolEvent.DeserializeEventString).OfType<IgnoreBookmarksChangeEvent>();
+            Assert.True(ignored.Single().IgnoreBookmarks);
+            Assert.Equal(new[] { ComparisonStatus.NoDifferences, ComparisonStatus.NoDifferences }, Statuses(events)["a.pdf"].Where(st => st != ComparisonStatus.Processing).ToArray());
+        }
+
+        [Fact]
+        public void SavingPngsToAFolderLeavesOutTheBackgroundWhenAsked()
+        {
+            var output = Path.Combine(folder, "out");
+            Assert.Equal(0, Run(new StringWriter(), "-o", Write("a.pdf", 0), "-m", Write("b.pdf", 100), "--output", output, "-f", "png", "--nobackground", "--highlightchanges"));
+
+            using (var page = new Bitmap(Directory.GetFiles(output, "*.png").Single()))
+            {
+                // Away from the squares only the background would paint.
+                Assert.Equal(0, page.GetPixel(page.Width - 1, page.Height - 1).A);
+                Assert.Equal(255, page.GetPixel(page.Width * 100 / 300, page.Height * 50 / 400).A);
+            }
+        }
+
+        [Fact]
         public void HighlightingChangesRunsAgainAndAgain()
         {
             var a = Write("a.pdf", 0, 0, 0);

@@ -342,8 +342,8 @@ namespace PridaLor.DeltaPDF.Processors {
 					return false;
 				}
 
-				// The comparison is case-sensitive, so "C:\A" and "c:\a" pass this check.
-				if (String.Compare(this.First, this.Second, false) == 0) {
+				// Windows paths ignore letter case, so "C:\A" and "c:\a" are the same folder.
+				if (String.Compare(this.First, this.Second, true) == 0) {
 					this.ErrorMessage = "Folders can not be the same";
 					return false;
 				}

@@ -422,6 +422,8 @@ namespace PridaLor.DeltaPDF.Processors
                     {
                         graphics.DrawString(text, Description_Text_Font, brush, rec, str);
                     }
+                    brush.Dispose();
+                    str.Dispose();
                 }
                 return newBitmap;
             }
@@ -512,9 +514,9 @@ namespace PridaLor.DeltaPDF.Processors
                     return false;
                 }
 
-                // The ignoreCase argument is false, so two paths differing only in letter case are
-                // not treated as identical here.
-                if (string.Compare(this.First, this.Second, false) == 0)
+                // Windows paths ignore letter case, so two paths differing only in case name the
+                // same file.
+                if (string.Compare(this.First, this.Second, true) == 0)
                 {
                     this.ErrorMessage = "Files are identical";
                     return false;
@@ -999,16 +1001,20 @@ namespace PridaLor.DeltaPDF.Processors
                         return false;
                     }
                 }
-                // Dictionary.Add throws ArgumentException if two first-level bookmarks in one
-                // document share a name. The page check above does not cover names.
+                // Two first-level bookmarks in one document sharing a name cannot be told apart,
+                // so they force positional comparison. The page check above does not cover names.
                 var pages1dict = new Dictionary<string, int>();
                 for (int i = 0; i < pagenames1.Length; i++)
                 {
+                    if (pages1dict.ContainsKey(pagenames1[i].Name))
+                        return false;
                     pages1dict.Add(pagenames1[i].Name, pagenames1[i].Page);
                 }
                 var pages2dict = new Dictionary<string, int>();
                 for (int i = 0; i < pagenames2.Length; i++)
                 {
+                    if (pages2dict.ContainsKey(pagenames2[i].Name))
+                        return false;
                     pages2dict.Add(pagenames2[i].Name, pagenames2[i].Page);
                 }
                 // Slot order is the original's names by page, then names only in the changed
