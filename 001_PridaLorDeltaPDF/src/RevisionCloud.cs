@@ -320,11 +320,12 @@ namespace PridaLor.DeltaPDF
                     double addRad = exRad;
 
                     // The next circle falls on this edge but within its last tenth of delta. It is
-                    // placed anyway, and the overshoot, now negative, carries to the next edge.
+                    // placed anyway, and the one after it, delta further on, carries to the next
+                    // edge.
                     if (exRad > 0 && exRad < segLength && exRad + (0.1 * delta) > segLength)
                     {
                         circles.Add(new Circle(prevPoint.X + (exRad * dx), prevPoint.Y + (exRad * dy), radius));
-                        exRad = exRad - segLength;
+                        exRad = exRad - segLength + delta;
                         prevPoint = point;
                     }
                     else

@@ -12,7 +12,7 @@ namespace Microsoft.WindowsAPICodePack.Shell
         ThumbnailOnly,
     }
 
-    public class ShellFile
+    public class ShellFile : IDisposable
     {
         private ShellFile(string path)
         {
@@ -28,6 +28,13 @@ namespace Microsoft.WindowsAPICodePack.Shell
         }
 
         public ShellThumbnail Thumbnail { get; }
+
+        /// <summary>
+        /// No shell object is held, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class ShellThumbnail

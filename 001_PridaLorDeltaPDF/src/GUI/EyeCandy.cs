@@ -85,8 +85,13 @@ namespace PridaLor.DeltaPDF.GUI {
                         SetWidth(obj, width.ToString());
                     }));
                 }
+                // The picture has been copied into the image source.
+                shellThumb.Dispose();
             }
             catch (InvalidOperationException) {
+            }
+            finally {
+                so.Dispose();
             }
         }
 

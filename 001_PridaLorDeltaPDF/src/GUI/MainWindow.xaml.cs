@@ -413,7 +413,9 @@ namespace PridaLor.DeltaPDF.GUI
 			}
 			catch (Exception)
 			{
-				// Shrug - try again later
+				// Shrug - try again later: the update button comes back.
+				IsUpdating = false;
+				HasUpdate = true;
 			}
 		}
 		private void LaunchUpdate_Click(object sender, RoutedEventArgs e)

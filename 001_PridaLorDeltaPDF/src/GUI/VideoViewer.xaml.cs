@@ -551,6 +551,8 @@ namespace PridaLor.DeltaPDF.GUI
 
         void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // The closed window's slider no longer follows playback.
+            timer.Stop();
             if (settings != null)
             {
                 // Saved here and restored in Window_Loaded under the same section and key.

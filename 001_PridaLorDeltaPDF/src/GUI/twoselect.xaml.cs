@@ -28,6 +28,7 @@ namespace PridaLor.DeltaPDF.GUI
       private bool _showHighlights;
       private Action<bool> _showHighlightsChanged;
       private bool _canChangeSettings;
+      private bool _valueChangedHandlersAdded;
       private bool _enableRevisionCloudCheckbox;
       private ISettings _settings;
 
@@ -328,6 +329,9 @@ namespace PridaLor.DeltaPDF.GUI
             logo.EndInit();
          }
 
+         // Loaded runs again each time the control is shown again, but the handlers are added once.
+         if (_valueChangedHandlersAdded) return;
+         _valueChangedHandlersAdded = true;
          var dependencyPropertyDescriptor1 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.TextBox.TextProperty, typeof(System.Windows.Controls.TextBox));
          dependencyPropertyDescriptor1.AddValueChanged(Input1, (a, b) =>
          {
