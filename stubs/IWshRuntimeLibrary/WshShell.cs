@@ -32,6 +32,17 @@ namespace IWshRuntimeLibrary
 
             public string TargetPath { get; set; }
 
+            /// <summary>
+            /// The interface's place holders for the shell's slots that the program does not use.
+            /// </summary>
+            public void _VtblGap1_5()
+            {
+            }
+
+            public void _VtblGap2_5()
+            {
+            }
+
             public void Save()
             {
                 File.WriteAllLines(FullName, new[]

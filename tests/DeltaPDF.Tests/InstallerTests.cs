@@ -33,14 +33,14 @@ namespace PridaLor.DeltaPDF.Tests
             Directory.Delete(folder, true);
         }
 
-        static ShortcutCustomAction Install(string edition)
+        static ShortcutCustomAction Install(string edition, string allUsers = "1")
         {
             // The parameters are set one by one: Mono's InstallContext parser keeps the '/' in the
             // names and turns "1" into "true".
             var action = new ShortcutCustomAction { Context = new InstallContext() };
             action.Context.Parameters["assemblyPath"] = typeof(ShortcutCustomAction).Assembly.Location;
             action.Context.Parameters["OPT"] = edition;
-            action.Context.Parameters["AllUsers"] = "1";
+            action.Context.Parameters["AllUsers"] = allUsers;
             action.Context.Parameters["UserSid"] = "S-1-5-21";
 
             var state = new Hashtable();
@@ -64,6 +64,28 @@ namespace PridaLor.DeltaPDF.Tests
 
             action.Uninstall(new Hashtable());
             Assert.DoesNotContain(shortcuts, File.Exists);
+        }
+
+        [Fact]
+        public void APerUserInstallWithoutTheUsersHiveUsesTheInstallingAccountsDesktop()
+        {
+            // Mono reads the desktop folder from XDG_DESKTOP_DIR; the SID has no hive here.
+            var desktop = Directory.CreateDirectory(Path.Combine(folder, "Desktop")).FullName;
+            var previous = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
+            try
+            {
+                var action = Install("FREE", "0");
+                var shortcut = Path.Combine(desktop, "DeltaPDF Free Viewer.lnk");
+                Assert.Equal("Description=DeltaPDF Free Viewer", File.ReadAllLines(shortcut)[2]);
+
+                action.Uninstall(new Hashtable());
+                Assert.False(File.Exists(shortcut));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", previous);
+            }
         }
 
         [Fact]

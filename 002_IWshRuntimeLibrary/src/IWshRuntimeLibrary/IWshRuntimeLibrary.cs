@@ -59,6 +59,12 @@ namespace IWshRuntimeLibrary
         }
 
         /// <summary>
+        /// Calls go through the interface's slots in order, so each left-out member keeps its
+        /// slot: Hotkey and IconLocation (get and set) and RelativePath (set).
+        /// </summary>
+        void _VtblGap1_5();
+
+        /// <summary>
         /// Full path of the file the shortcut launches. It is written as given, with no check that
         /// the file exists.
         /// </summary>
@@ -75,6 +81,11 @@ namespace IWshRuntimeLibrary
             [param: In]
             set;
         }
+
+        /// <summary>
+        /// The slots of WindowStyle and WorkingDirectory (get and set) and Load.
+        /// </summary>
+        void _VtblGap2_5();
 
         /// <summary>
         /// Writes the .lnk file to the path given to CreateShortcut. Until Save is called, the

@@ -107,7 +107,8 @@ namespace InstallerCustomActions
             {
                 // The desktop folder is read from the HKEY_USERS hive of the given SID. This finds
                 // that user's desktop rather than the desktop of the account the installer runs
-                // under.
+                // under. Without that value (no SID, or the hive is not loaded) it is the desktop
+                // of the account the installer runs under.
                 try
                 {
                     using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.Users.OpenSubKey(userSid + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders"))
@@ -121,18 +122,19 @@ namespace InstallerCustomActions
                             }
                             else
                             {
-                                return "VALUE NOT FOUND!";
+                                return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                             }
                         }
                         else
                         {
-                            return "KEY NOT FOUND";
+                            return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    return string.Format("Exception:\r\n{0}", ex);
+                    Context.LogMessage(string.Format("Exception:\r\n{0}", ex));
+                    return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 }
             }
         }
