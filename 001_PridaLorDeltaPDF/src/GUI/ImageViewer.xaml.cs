@@ -1318,8 +1318,8 @@ namespace PridaLor.DeltaPDF.GUI {
     /// <summary>
     /// Writes the edited layers to disk and swaps in a fresh GDI+ bitmap for each, so print and
     /// export see the edits. Each bitmap reads from its own copy of the bytes, since GDI+ needs
-    /// its stream for the bitmap's lifetime. A shift changes the Deleted and Unchanged layers (2 and 3); other
-    /// edits change the markup layer (4).
+    /// its stream for the bitmap's lifetime. A shift changes the Deleted and Unchanged layers
+    /// (2 and 3); other edits change the markup layer (4).
     /// </summary>
     void Timer_Tick(object sender, EventArgs e) {
       timer.Stop();
