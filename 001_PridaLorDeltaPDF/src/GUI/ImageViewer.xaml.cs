@@ -673,6 +673,8 @@ namespace PridaLor.DeltaPDF.GUI {
       if (images.Length == 1 || images.Length == 2) {
         MarkupLayer = null;
         BackupLayer = null;
+        // With no markup layer, a markup tool still selected on an earlier page gives way to Pan.
+        if (IsMarkupMode(CurrentZoomMode)) CurrentZoomMode = ZoomMode.Pan;
         ShowBackgroundLayerButton = true;
         ShowAddedLayerButton = false;
         ShowDeletedLayerButton = false;
@@ -686,6 +688,7 @@ namespace PridaLor.DeltaPDF.GUI {
       // buttons and FastMode as they were.
       MarkupLayer = null;
       BackupLayer = null;
+      if (IsMarkupMode(CurrentZoomMode)) CurrentZoomMode = ZoomMode.Pan;
       return;
     }
 
@@ -921,9 +924,9 @@ namespace PridaLor.DeltaPDF.GUI {
             if (SliderValue == 0) { // show result images as separate layers
               pdfOutput.OptionalContentProperties = new PDFOptionalContentProperties();
               for (int i = 0; i < CurrentBitmaps.Length; ++i) {
-                // The NoBackground setting drops the background layer, but never when it is the
-                // only image.
-                if (CurrentBitmaps.Length > 1 && CurrentImages[i].Name == "Background" && Settings.GetBool("SaveResults", "NoBackground", false, false)) continue;
+                // The NoBackground setting drops the background layer, but never in Fast Mode,
+                // whose first image is the whole page.
+                if (CurrentBitmaps.Length > 2 && CurrentImages[i].Name == "Background" && Settings.GetBool("SaveResults", "NoBackground", false, false)) continue;
                 if (CurrentBitmaps.Length == 1) {
                   page.Canvas.DrawImage(new PDFImage(CurrentBitmaps[i]), 0, 0, page.Width, page.Height);
                 } else {
@@ -1436,8 +1439,9 @@ namespace PridaLor.DeltaPDF.GUI {
         if (!Title.Contains("*")) {
           Title += "*";
         }
-      } else if (CurrentMouseHandlingMode == MouseHandlingMode.Draw) {
-        if (DrawMode == "Text") DoText();
+      } else if (CurrentMouseHandlingMode == MouseHandlingMode.Draw || CurrentMouseHandlingMode == MouseHandlingMode.Erase) {
+        // An erase is a markup change like a stroke: it can be undone and marks the results changed.
+        if (CurrentMouseHandlingMode == MouseHandlingMode.Draw && DrawMode == "Text") DoText();
         RestoreMarkupResultImage = false;
         CanUndo = true;
         UndoShift = false;
@@ -1546,7 +1550,8 @@ namespace PridaLor.DeltaPDF.GUI {
           // A ring of width about twice the pencil radius around the distance dragged. For
           // example, a drag of 50.7 with radius 3 fills radius 53 and then clears radius 46 back
           // to transparent.
-          var len = Point.Subtract(pt, m_OrigResultsCanvasMouseDownPoint).Length;
+          // The distance is turned from canvas units into markup pixels, as the centre is.
+          var len = Point.Subtract(pt, m_OrigResultsCanvasMouseDownPoint).Length * MarkupLayer.PixelWidth / MarkupLayer.Width;
           var outerradius = (int)(len + CurrentRadius);
           var innerradius = (int)(len - CurrentRadius) - 1;
           var xRatio = MarkupLayer.PixelWidth / MarkupLayer.Width;
@@ -2161,7 +2166,8 @@ namespace PridaLor.DeltaPDF.GUI {
     /// switches to picking start and end points by hand.
     /// </summary>
     private void EnterCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
-      if (InShift) {
+      // Nothing to shift until an area has been windowed.
+      if (InShift && ShowShiftArea) {
         var newoffset = new Point(0, 0);
         if (AutoShift(ref newoffset)) {
           InShiftMove = false;
