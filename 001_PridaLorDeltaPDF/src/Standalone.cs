@@ -527,7 +527,8 @@ namespace PridaLor.DeltaPDF
                         System.Drawing.Bitmap[] comparisonImages = pageResult.ComparisonImages.ToArray();
                         // Layers are named by position: 0 Background, 1 Added, 2 Deleted, 3
                         // Unchanged, 4 Markup and, with six images, 5 Clouds. More than six
-                        // images would run past this table.
+                        // images would run past this table. Fast mode's one or two images (the
+                        // page, then the clouds) keep their first image without a background.
                         string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
                         // A page with a single image is always flattened, so a one-image page
                         // never gets an optional content group.
@@ -545,7 +546,7 @@ namespace PridaLor.DeltaPDF
                                         { continue; }
                                         // The background is only dropped when other layers exist,
                                         // so a single-image page is never left blank.
-                                        if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                        if (comparisonImages.Length > 2 && opts.NoBackground && names[i] == "Background")
                                         { continue; }
                                         // Markup layers with no set bits are left out rather than
                                         // drawn as empty layers.
@@ -572,7 +573,7 @@ namespace PridaLor.DeltaPDF
                             {
                                 if (!opts.ShowHighlights && names[i] == "Clouds")
                                 { continue; }
-                                if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                if (comparisonImages.Length > 2 && opts.NoBackground && names[i] == "Background")
                                 { continue; }
                                 if (names[i] == "Markup" && !Results.CheckForAnyBits(comparisonImages[i])) { continue; }
                                 using (System.Drawing.Bitmap comparisonImage = comparisonImages[i])
@@ -697,7 +698,7 @@ namespace PridaLor.DeltaPDF
                                     if (!opts.ShowHighlights && names[ji] == "Clouds")
                                     { continue; }
                                     if (names[ji] == "Markup" && !Results.CheckForAnyBits(comparisonImages[ji])) { continue; }
-                                    if (comparisonImages.Length  > 1 && opts.NoBackground && names[ji] == "Background")
+                                    if (comparisonImages.Length  > 2 && opts.NoBackground && names[ji] == "Background")
                                     { continue; }
 
                                     g.DrawImage(comparisonImages[ji], 0, 0, flatLayer.Width, flatLayer.Height);
@@ -759,7 +760,8 @@ namespace PridaLor.DeltaPDF
                         string indexString = index.ToString(formatStr);
                         string outlineTitle = string.Empty;
                         // Same rules as the bookmark titles, but joined with "-" instead of " : "
-                        // because ':' is not allowed in Windows file names.
+                        // because ':' is not allowed in Windows file names; for the same reason
+                        // characters a file name cannot hold in the page name become "-".
                         switch (pageResult.Status)
                         {
                             case ComparisonStatus.NoDifferences:
@@ -782,6 +784,8 @@ namespace PridaLor.DeltaPDF
                                 outlineTitle = Path.GetFileNameWithoutExtension(pageResult.Results.FirstName) + "-" + pageResult.Name;
                                 break;
                         }
+
+                        outlineTitle = string.Join("-", outlineTitle.Split(Path.GetInvalidFileNameChars()));
 
                         //2) Create file name
                         string outputFilename = opts.FileTemplate.Replace("##", indexString).Replace("$$", outlineTitle);
@@ -825,7 +829,7 @@ namespace PridaLor.DeltaPDF
                                             { continue; }
                                             if (names[i] == "Markup" && !Results.CheckForAnyBits(comparisonImages[i])) { continue; }
 
-                                            if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                            if (comparisonImages.Length > 2 && opts.NoBackground && names[i] == "Background")
                                             { continue; }
 
                                             g.DrawImage(comparisonImages[i], 0, 0, flatLayer.Width, flatLayer.Height);
@@ -848,7 +852,7 @@ namespace PridaLor.DeltaPDF
                                     if (!opts.ShowHighlights && names[i] == "Clouds")
                                     { continue; }
                                     if (names[i] == "Markup" && !Results.CheckForAnyBits(comparisonImages[i])) { continue; }
-                                    if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                    if (comparisonImages.Length > 2 && opts.NoBackground && names[i] == "Background")
                                     { continue; }
 
                                     using (System.Drawing.Bitmap comparisonImage = comparisonImages[i])
@@ -901,7 +905,7 @@ namespace PridaLor.DeltaPDF
                                     {
                                         if (!opts.ShowHighlights && names[i] == "Clouds")
                                         { continue; }
-                                        if (comparisonImages.Length > 1 && opts.NoBackground && names[i] == "Background")
+                                        if (comparisonImages.Length > 2 && opts.NoBackground && names[i] == "Background")
                                         { continue; }
                                         g.DrawImage(comparisonImages[i], 0, 0, flatLayer.Width, flatLayer.Height);
                                     }

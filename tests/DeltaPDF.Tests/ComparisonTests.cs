@@ -167,16 +167,23 @@ namespace PridaLor.DeltaPDF.Tests
             Assert.Empty(statuses["second.pdf"]);
         }
 
-        [Fact]
-        public void BookmarksSharingATitleAreComparedByPosition()
+        /// <summary>
+        /// Two first-level bookmarks sharing a title, or only nested bookmarks under a link that
+        /// goes to no page.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BookmarksThatCannotBeMatchedByTitleAreComparedByPosition(bool nested)
         {
             var files = new[] { "a.pdf", "b.pdf" }.Select(name =>
             {
                 var path = Path.Combine(folder, name);
                 using (var document = new PdfDocument())
                 {
+                    var outlines = nested ? PdfHandlerTests.AddLink(document, document.Outlines, "Sheets").Outlines : document.Outlines;
                     foreach (var left in new[] { 0, 100 })
-                        document.Outlines.Add("Sheet", PdfHandlerTests.AddPage(document, 300, 400, new XRect(left, 25, 50, 50)));
+                        outlines.Add(nested ? "Sheet " + left : "Sheet", PdfHandlerTests.AddPage(document, 300, 400, new XRect(left, 25, 50, 50)));
                     document.Save(path);
                 }
                 return path;
@@ -189,16 +196,23 @@ namespace PridaLor.DeltaPDF.Tests
             Assert.Equal(new[] { ComparisonStatus.NoDifferences, ComparisonStatus.NoDifferences }, Statuses(events)["a.pdf"].Where(st => st != ComparisonStatus.Processing).ToArray());
         }
 
-        [Fact]
-        public void SavingPngsToAFolderLeavesOutTheBackgroundWhenAsked()
+        /// <summary>
+        /// Fast mode paints the whole page, background included, into its first image, so that
+        /// image stays.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SavingPngsToAFolderLeavesOutTheBackgroundWhenAsked(bool fast)
         {
             var output = Path.Combine(folder, "out");
-            Assert.Equal(0, Run(new StringWriter(), "-o", Write("a.pdf", 0), "-m", Write("b.pdf", 100), "--output", output, "-f", "png", "--nobackground", "--highlightchanges"));
+            var args = new[] { "-o", Write("a.pdf", 0), "-m", Write("b.pdf", 100), "--output", output, "-f", "png", "--nobackground", "--highlightchanges" };
+            Assert.Equal(0, Run(new StringWriter(), fast ? args.Concat(new[] { "--fast" }).ToArray() : args));
 
             using (var page = new Bitmap(Directory.GetFiles(output, "*.png").Single()))
             {
                 // Away from the squares only the background would paint.
-                Assert.Equal(0, page.GetPixel(page.Width - 1, page.Height - 1).A);
+                Assert.Equal(fast ? 255 : 0, page.GetPixel(page.Width / 2, page.Height * 3 / 4).A);
                 Assert.Equal(255, page.GetPixel(page.Width * 100 / 300, page.Height * 50 / 400).A);
             }
         }

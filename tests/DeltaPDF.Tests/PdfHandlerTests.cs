@@ -79,6 +79,20 @@ namespace PridaLor.DeltaPDF.Tests
         }
 
         /// <summary>
+        /// A bookmark to a web page, with no go-to action.
+        /// </summary>
+        internal static PdfOutline AddLink(PdfDocument document, PdfOutlineCollection outlines, string title)
+        {
+            var link = new PdfOutline { Title = title };
+            outlines.Add(link);
+            var action = new PdfDictionary(document);
+            action.Elements["/S"] = new PdfName("/URI");
+            action.Elements["/URI"] = new PdfString("https://example.org/");
+            link.Elements["/A"] = action;
+            return link;
+        }
+
+        /// <summary>
         /// The 1-bit image's black pixels inside area (a set bit is white).
         /// </summary>
         static int CountBlack(Bitmap bw, Rectangle area)
@@ -166,13 +180,7 @@ namespace PridaLor.DeltaPDF.Tests
             using (var document = new PdfDocument())
             {
                 document.Outlines.Add("Page", AddPage(document, 200, 100, new XRect(0, 0, 50, 50)));
-                // A link to a web page: no go-to action.
-                var link = new PdfOutline { Title = "Link" };
-                document.Outlines.Add(link);
-                var action = new PdfDictionary(document);
-                action.Elements["/S"] = new PdfName("/URI");
-                action.Elements["/URI"] = new PdfString("https://example.org/");
-                link.Elements["/A"] = action;
+                AddLink(document, document.Outlines, "Link");
                 document.Save(path);
             }
             using (var token = bpdf.GetFileToken(path))

@@ -976,9 +976,8 @@ namespace PridaLor.DeltaPDF.Processors
                 var numpages1 = bookmarkedPDF1.GetNumberOfPages(token1);
                 var numpages2 = bookmarkedPDF1.GetNumberOfPages(token2);
 
-                // Only a null or empty bookmark list forces the fallback. If every bookmark is
-                // nested, the filter below leaves nothing, and the method still returns true with
-                // zero slots.
+                // A null or empty bookmark list forces the fallback, and so does a list that the
+                // filter below leaves empty, when every bookmark is nested.
                 if (pagenames1 == null || pagenames2 == null || pagenames1.Length == 0 || pagenames2.Length == 0)
                     return false;
 
@@ -986,6 +985,8 @@ namespace PridaLor.DeltaPDF.Processors
                 // in their names.
                 pagenames1 = pagenames1.Where(pn => IsFirstLevelBookmark(pn.Name)).ToArray();
                 pagenames2 = pagenames2.Where(pn => IsFirstLevelBookmark(pn.Name)).ToArray();
+                if (pagenames1.Length == 0 || pagenames2.Length == 0)
+                    return false;
 
                 // When UseFallbackForInvalidBookmarks is on, two first-level bookmarks pointing to
                 // the same page force positional comparison. Example: A→3 and B→3. When it is off,
