@@ -74,8 +74,10 @@ namespace PridaLor.DeltaPDF
             // Tool output goes under the user's temp folder, and everything in that folder is
             // deleted once the tool exits.
             string tempDir = Path.Combine(Path.GetTempPath(), "PridaLor", "DeltaPDF");
-            string arguments = "-o \"" + options.FirstPath + "\" -m \"" + options.SecondPath
-                + "\" --output \"" + tempDir + "\" " + (options.Invert ? "--invert" : "")
+            // A backslash before a closing quote would escape it, so a path ending in one (a drive
+            // root such as E:\) gets it doubled.
+            string arguments = "-o \"" + options.FirstPath + (options.FirstPath.EndsWith("\\") ? "\\" : "") + "\" -m \"" + options.SecondPath
+                + (options.SecondPath.EndsWith("\\") ? "\\" : "") + "\" --output \"" + tempDir + "\" " + (options.Invert ? "--invert" : "")
                 + " " + (options.ShowHighlights ? "--highlightchanges" : "")
                 + " -v --nosaveresults " + reProcessJsonString;
 
