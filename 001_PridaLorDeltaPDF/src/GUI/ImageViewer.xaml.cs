@@ -549,6 +549,8 @@ namespace PridaLor.DeltaPDF.GUI {
     }
 
     public void LoadFile(string[] filenames, double width, double height, string name, bool inverted, string pdffilename1, string pdffilename2) {
+      // An edit still waiting for the save timer is saved to the page it was made on.
+      if (timer.IsEnabled) Timer_Tick(null, null);
       TabBar.MeasureGroups();
 
       bitmapfilenames = filenames;
@@ -586,6 +588,7 @@ namespace PridaLor.DeltaPDF.GUI {
       SliderValue = 0;
       CanShowLayers = filenames.Length > 2;
       CanUndo = false;
+      UndoShift = false;
 
       _ImageWidth = width;
       _ImageHeight = height;
