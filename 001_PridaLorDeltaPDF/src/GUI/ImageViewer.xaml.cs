@@ -758,6 +758,8 @@ namespace PridaLor.DeltaPDF.GUI {
         ImageViewerSaveBundle();
       }
 
+      // As when the window is closed, the next results saved ask for their own bundle name.
+      SavePath = "";
       markupLayerChangeTracker.ResetChanges();
       SetCurrentImages(new System.Drawing.Bitmap[] { });
 
