@@ -43,16 +43,15 @@ namespace PridaLor.DeltaPDF
         {
             var shown = resultswindow as Window;
             var reuse = shown != null && shown.IsVisible;
-            var filename = path;
             var loaded = false;
 
-            if (filename != null && File.Exists(filename))
+            if (path != null && File.Exists(path))
             {
                 // The bundle path is recorded before the manifest is read. This happens even if
                 // the manifest later proves missing or incompatible.
-                FileUtils.ZipFile = filename;
+                FileUtils.ZipFile = path;
 
-                ZipArchive zippedinputfile = ZipArchive.Open(filename);
+                ZipArchive zippedinputfile = ZipArchive.Open(path);
                 // The manifest must sit at the archive root under exactly this name. The match is
                 // case-sensitive.
                 var info = zippedinputfile.Entries.FirstOrDefault(ent => ent.Key == "manifest.json");

@@ -28,8 +28,7 @@ namespace PridaLor.DeltaPDF
                         dialog.CenterParent = true;
                         dialog.WindowTitle = caption;
                         dialog.MainInstruction = msg;
-                        TaskDialogButton ok = new TaskDialogButton("OK");
-                        dialog.Buttons.Add(ok);
+                        dialog.Buttons.Add(new TaskDialogButton("OK"));
                         dialog.ShowDialog(parent);
                         return MsgBoxRet.Ok;
                     };

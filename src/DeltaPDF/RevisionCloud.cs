@@ -194,7 +194,7 @@ namespace PridaLor.DeltaPDF
         {
             // Plain average of the vertices, not the area centroid. An empty array gives NaN
             // coordinates.
-            return new System.Drawing.PointF(poly.Sum(x => x.X) / (poly.ToList().Count), poly.Sum(x => x.Y) / (poly.ToList().Count));
+            return new System.Drawing.PointF(poly.Sum(x => x.X) / poly.Length, poly.Sum(x => x.Y) / poly.Length);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace PridaLor.DeltaPDF
             //for each region we get circles
             foreach (var region in Solution)
             {
-                var points = region.Select(ip => new System.Drawing.PointF((float)ip.X, (float)ip.Y)).ToArray();
+                var points = region.Select(ip => new System.Drawing.PointF(ip.X, ip.Y)).ToArray();
                 var newCloudCircles = GetCloud(points, radius);
                 if (newCloudCircles.Count > 0)
                 {
@@ -264,21 +264,21 @@ namespace PridaLor.DeltaPDF
             // along with the circles.
             clip.Execute(ClipType.ctUnion, resultRaw, PolyFillType.pftNonZero, PolyFillType.pftNonZero);
 
-            List<List<IntPoint>> realLength = new List<List<IntPoint>>();
+            List<List<IntPoint>> longOutlines = new List<List<IntPoint>>();
             // Outlines no longer than three circle circumferences are dropped. Radius 10 gives a
             // cutoff of about 188.5.
             double filterLength = (2 * Math.PI * radius) * (3);
 
             foreach (var elem in resultRaw)
             {
-                var length = GetPolyLength(elem.Select(ip => new System.Drawing.PointF((float)ip.X, (float)ip.Y)).ToArray());
+                var length = GetPolyLength(elem.Select(ip => new System.Drawing.PointF(ip.X, ip.Y)).ToArray());
                 if (length > filterLength)
                 {
-                    realLength.Add(elem);
+                    longOutlines.Add(elem);
                 }
             }
 
-            return realLength;
+            return longOutlines;
         }
 
         /// <summary>

@@ -316,10 +316,9 @@ namespace PridaLor.DeltaPDF.Processors {
 				}
 			}
 
-			var result = dialog.ShowDialog();
 			// On cancel the incoming value is returned unchanged, so the caller's path stays as it
 			// was.
-			if (result == false) {
+			if (dialog.ShowDialog() == false) {
 				return val;
 			}
 
@@ -477,14 +476,11 @@ namespace PridaLor.DeltaPDF.Processors {
 			/// Two instances are equal when their Filename values match; Handler is not compared.
 			/// </summary>
 			public bool Equals(FileAndHandler other) {
-				var x = this;
-				var y = other;
-
-				if (x == y) {
+				if (this == other) {
 					return true;
 				}
 
-				if (x.Filename == y.Filename) {
+				if (Filename == other.Filename) {
 					return true;
 				}
 

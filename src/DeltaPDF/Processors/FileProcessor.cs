@@ -413,17 +413,17 @@ namespace PridaLor.DeltaPDF.Processors
                 {
                     // Draws the page pixel for pixel at the origin, with no scaling.
                     graphics.DrawImageUnscaledAndClipped(pageBitmap, new Rectangle(0, 0, pageBitmap.Width, pageBitmap.Height));
-                    StringFormat str = new StringFormat();
-                    str.Alignment = StringAlignment.Center;
-                    str.LineAlignment = StringAlignment.Center;
+                    StringFormat format = new StringFormat();
+                    format.Alignment = StringAlignment.Center;
+                    format.LineAlignment = StringAlignment.Center;
                     var brush = new SolidBrush(color);
                     var rec = new RectangleF(0, 0, pageBitmap.Width, pageBitmap.Height);
-                    using (Font Description_Text_Font = FindFont(graphics, text, rec.Size, DefaultFont))
+                    using (Font fittedFont = FindFont(graphics, text, rec.Size, DefaultFont))
                     {
-                        graphics.DrawString(text, Description_Text_Font, brush, rec, str);
+                        graphics.DrawString(text, fittedFont, brush, rec, format);
                     }
                     brush.Dispose();
-                    str.Dispose();
+                    format.Dispose();
                 }
                 return newBitmap;
             }
@@ -814,25 +814,25 @@ namespace PridaLor.DeltaPDF.Processors
                             });
 
                             task1.Wait();
-                            var tmp1 = page1pair.Bitmap1;
+                            var bwImage1 = page1pair.Bitmap1;
                             // Task 1 is awaited first so progress can move to 30 while page 2 may
                             // still be rendering.
                             result.Pages[page].ProcessingPercentage += 20;
                             task2.Wait();
 
-                            var tmp2 = page2pair.Bitmap1;
+                            var bwImage2 = page2pair.Bitmap1;
                             result.Pages[page].ProcessingPercentage += 20;
 
                             // The remaining 50 points are spread over the taller image's height.
                             // Example: at 3300 rows each callback adds about 0.015, so 3300
                             // callbacks take progress from 50 to 100.
-                            double delta = 50.0 / (double)Math.Max(tmp1.Height, tmp2.Height);
-                            double i = 50;
+                            double delta = 50.0 / Math.Max(bwImage1.Height, bwImage2.Height);
+                            double progress = 50;
 
                             // noDiff starts true and comes back through ref, so after the call it
                             // says whether Compare found differences. The lambda changes the
-                            // captured i, so progress builds up across callbacks.
-                            newBitmaps = BitmapComparer.Compare(tmp1, tmp2, Invert, DoHighlight, () => { result.Pages[page].ProcessingPercentage = (int)(i += delta); }, ref noDiff, shouldquit);
+                            // captured progress, so it builds up across callbacks.
+                            newBitmaps = BitmapComparer.Compare(bwImage1, bwImage2, Invert, DoHighlight, () => { result.Pages[page].ProcessingPercentage = (int)(progress += delta); }, ref noDiff, shouldquit);
                             if (shouldquit())
                             {
                                 result.Pages[page].ProcessingPercentage = 100;
@@ -1217,7 +1217,7 @@ namespace PridaLor.DeltaPDF.Processors
                                 page1pair.Bitmap1 = pair.Bitmap1;
                                 page1pair.Bitmap2 = pair.Bitmap2;
                             }).Wait();
-                            var tmp1 = page1pair.Bitmap1;
+                            var bwImage1 = page1pair.Bitmap1;
                             result.Pages[page].ProcessingPercentage += 20;
 
                             Task.Run(() =>
@@ -1226,17 +1226,17 @@ namespace PridaLor.DeltaPDF.Processors
                                 page2pair.Bitmap1 = pair.Bitmap1;
                                 page2pair.Bitmap2 = pair.Bitmap2;
                             }).Wait();
-                            var tmp2 = page2pair.Bitmap1;
+                            var bwImage2 = page2pair.Bitmap1;
                             result.Pages[page].ProcessingPercentage += 20;
 
 
 
                             // Same progress sharing as the index pass: 50 points over the taller
                             // image's rows.
-                            double delta = 50.0 / (double)Math.Max(tmp1.Height, tmp2.Height);
-                            double i = 50;
+                            double delta = 50.0 / Math.Max(bwImage1.Height, bwImage2.Height);
+                            double progress = 50;
 
-                            newBitmaps = BitmapComparer.Compare(tmp1, tmp2, Invert, DoHighlight, () => { result.Pages[page].ProcessingPercentage = (int)(i += delta); }, ref noDiff, shouldquit);
+                            newBitmaps = BitmapComparer.Compare(bwImage1, bwImage2, Invert, DoHighlight, () => { result.Pages[page].ProcessingPercentage = (int)(progress += delta); }, ref noDiff, shouldquit);
                             if (shouldquit())
                             {
                                 result.Pages[page].ProcessingPercentage = 100;
@@ -1350,14 +1350,14 @@ namespace PridaLor.DeltaPDF.Processors
             using (Font DefaultFont = new Font("Segoe UI", 36, FontStyle.Bold))
             {
                 graphics.DrawImageUnscaledAndClipped(page, new Rectangle(0, 0, page.Width, page.Height));
-                StringFormat str = new StringFormat();
-                str.Alignment = StringAlignment.Center;
-                str.LineAlignment = StringAlignment.Center;
+                StringFormat format = new StringFormat();
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
                 var brush = new SolidBrush(color);
                 var rec = new RectangleF(0, 0, page.Width, page.Height);
-                using (Font Description_Text_Font = FindFont(graphics, text, rec.Size, DefaultFont))
+                using (Font fittedFont = FindFont(graphics, text, rec.Size, DefaultFont))
                 {
-                    graphics.DrawString(text, Description_Text_Font, brush, rec, str);
+                    graphics.DrawString(text, fittedFont, brush, rec, format);
                 }
             }
             return newBitmap;
@@ -1370,7 +1370,7 @@ namespace PridaLor.DeltaPDF.Processors
         /// </summary>
         public static void ReProcessResults(ObservableCollection<ComparisonResults> results, Func<bool> shouldquit, bool Invert, bool DoHighlight, ISettings Settings)
         {
-            int resultIndex = -1;
+            int lastReportedResultIndex = -1;
             for(int resIndex = 0; resIndex < results.Count; ++resIndex)
             {
                 var result = results[resIndex];
@@ -1379,9 +1379,9 @@ namespace PridaLor.DeltaPDF.Processors
                     var pageResult = result.Pages[pgIndex];
                     if (pageResult.ShouldReprocess)
                     {
-                        if (resultIndex != resIndex)
+                        if (lastReportedResultIndex != resIndex)
                         {
-                            resultIndex = resIndex;
+                            lastReportedResultIndex = resIndex;
                             CommandLineToolEvent.ReportEvent(new FileNamesChangeEvent()
                             {
                                 FirstFileName = Path.GetFileName(result.FirstName),
@@ -1494,8 +1494,8 @@ namespace PridaLor.DeltaPDF.Processors
                                 });
                                 continue;
                             }
-                            double delta = 50.0 / (double)Math.Max(bitmap1.Height, bitmap2.Height);
-                            double i = 50;
+                            double delta = 50.0 / Math.Max(bitmap1.Height, bitmap2.Height);
+                            double progress = 50;
 
                             // The luminance threshold comes from the "General" section, while DPI
                             // comes from this processor's section. The defaults are 725 and 300.
@@ -1506,7 +1506,7 @@ namespace PridaLor.DeltaPDF.Processors
                             {
                                 // noDiff starts false here, unlike the first processing, so the
                                 // outcome rests on what Compare writes back.
-                                var newBitmaps = BitmapComparer.Compare(bwbitmap1, bwbitmap2, Invert, DoHighlight, () => { pageResult.ProcessingPercentage = (int)(i += delta); }, ref noDiff, shouldquit);
+                                var newBitmaps = BitmapComparer.Compare(bwbitmap1, bwbitmap2, Invert, DoHighlight, () => { pageResult.ProcessingPercentage = (int)(progress += delta); }, ref noDiff, shouldquit);
                                 if (noDiff)
                                 {
                                     Bitmap newBitmap = PutTextOnPage(bitmap1, SameText, SameColor);
