@@ -216,9 +216,9 @@ namespace PridaLor.DeltaPDF
                 Standalone prgm = new Standalone();
                 return prgm.DoWork(args);
             }
-            catch(Exception ioe)
+            catch(Exception ex)
             {
-                LogHelper.ReportError("Unhandled exception", ioe.ToString());
+                LogHelper.ReportError("Unhandled exception", ex.ToString());
                 return 1;
             }
         }
@@ -319,32 +319,32 @@ namespace PridaLor.DeltaPDF
                 // comparison, when its first page enters Processing, and is not repeated for that
                 // comparison's later pages.
                 ComparisonResults currentresults = null;
-                results.Apply(c2 =>
+                results.Apply(comparison =>
                 {
-                    (c2 as INotifyPropertyChanged).PropertyChanged += (s2, e3) =>
+                    comparison.PropertyChanged += (comparisonSender, comparisonArgs) =>
                     {
                         // Page handlers are attached whenever the Pages property is raised,
                         // because the pages only exist once the processor sets that collection.
-                        if (e3.PropertyName == "Pages" && c2.Pages != null)
+                        if (comparisonArgs.PropertyName == "Pages" && comparison.Pages != null)
                         {
-                            c2.Pages.Apply(pg =>
+                            comparison.Pages.Apply(pg =>
                             {
-                                (pg as INotifyPropertyChanged).PropertyChanged += (s, e2) =>
+                                pg.PropertyChanged += (pageSender, pageArgs) =>
                                 {
-                                    if (e2.PropertyName == "Status" && pg.Status == ComparisonStatus.Processing && currentresults != c2)
+                                    if (pageArgs.PropertyName == "Status" && pg.Status == ComparisonStatus.Processing && currentresults != comparison)
                                     {
-                                        currentresults = c2;
+                                        currentresults = comparison;
                                         if (!opts.VerboseMode)
                                         {
-                                            LogHelper.Log("Processing " + c2.FirstName + " and " + c2.SecondName);
+                                            LogHelper.Log("Processing " + comparison.FirstName + " and " + comparison.SecondName);
                                         }
                                     }
 
-                                    if (opts.VerboseMode && e2.PropertyName == "ProcessingPercentage")
+                                    if (opts.VerboseMode && pageArgs.PropertyName == "ProcessingPercentage")
                                     {
                                         // The page index is found by position in the comparison's
                                         // page list at the moment of the event.
-                                        CommandLineToolEvent.ReportEvent(new PageProgressChangeEvent { PageIndex = c2.Pages.IndexOf(pg), PageName = pg.Name, ProgressPercentage = pg.ProcessingPercentage });
+                                        CommandLineToolEvent.ReportEvent(new PageProgressChangeEvent { PageIndex = comparison.Pages.IndexOf(pg), PageName = pg.Name, ProgressPercentage = pg.ProcessingPercentage });
                                     }
                                 };
                             });
@@ -400,28 +400,28 @@ namespace PridaLor.DeltaPDF
                 }
 
                 ComparisonResults currentresults = null;
-                results.Apply(c2 =>
+                results.Apply(comparison =>
                 {
-                    (c2 as INotifyPropertyChanged).PropertyChanged += (s2, e3) =>
+                    comparison.PropertyChanged += (comparisonSender, comparisonArgs) =>
                     {
-                        if (e3.PropertyName == "Pages" && c2.Pages != null)
+                        if (comparisonArgs.PropertyName == "Pages" && comparison.Pages != null)
                         {
-                            c2.Pages.Apply(pg =>
+                            comparison.Pages.Apply(pg =>
                             {
-                                (pg as INotifyPropertyChanged).PropertyChanged += (s, e2) =>
+                                pg.PropertyChanged += (pageSender, pageArgs) =>
                                 {
-                                    if (e2.PropertyName == "Status" && pg.Status == ComparisonStatus.Processing && currentresults != c2)
+                                    if (pageArgs.PropertyName == "Status" && pg.Status == ComparisonStatus.Processing && currentresults != comparison)
                                     {
-                                        currentresults = c2;
+                                        currentresults = comparison;
                                         if (!opts.VerboseMode)
                                         {
-                                            LogHelper.Log("Processing " + c2.FirstName + " and " + c2.SecondName);
+                                            LogHelper.Log("Processing " + comparison.FirstName + " and " + comparison.SecondName);
                                         }
                                     }
 
-                                    if (opts.VerboseMode && e2.PropertyName == "ProcessingPercentage")
+                                    if (opts.VerboseMode && pageArgs.PropertyName == "ProcessingPercentage")
                                     {
-                                        CommandLineToolEvent.ReportEvent(new PageProgressChangeEvent { PageIndex = c2.Pages.IndexOf(pg), PageName = pg.Name, ProgressPercentage = pg.ProcessingPercentage });
+                                        CommandLineToolEvent.ReportEvent(new PageProgressChangeEvent { PageIndex = comparison.Pages.IndexOf(pg), PageName = pg.Name, ProgressPercentage = pg.ProcessingPercentage });
                                     }
                                 };
                             });
@@ -693,15 +693,15 @@ namespace PridaLor.DeltaPDF
                             using (Graphics g = Graphics.FromImage(flatLayer))
                             {
                                 string[] names = new string[] { "Background", "Added", "Deleted", "Unchanged", "Markup", "Clouds" };
-                                for (int ji = 0; ji < comparisonImages.Length; ji++)
+                                for (int layerIndex = 0; layerIndex < comparisonImages.Length; layerIndex++)
                                 {
-                                    if (!opts.ShowHighlights && names[ji] == "Clouds")
+                                    if (!opts.ShowHighlights && names[layerIndex] == "Clouds")
                                     { continue; }
-                                    if (names[ji] == "Markup" && !Results.CheckForAnyBits(comparisonImages[ji])) { continue; }
-                                    if (comparisonImages.Length  > 2 && opts.NoBackground && names[ji] == "Background")
+                                    if (names[layerIndex] == "Markup" && !Results.CheckForAnyBits(comparisonImages[layerIndex])) { continue; }
+                                    if (comparisonImages.Length  > 2 && opts.NoBackground && names[layerIndex] == "Background")
                                     { continue; }
 
-                                    g.DrawImage(comparisonImages[ji], 0, 0, flatLayer.Width, flatLayer.Height);
+                                    g.DrawImage(comparisonImages[layerIndex], 0, 0, flatLayer.Width, flatLayer.Height);
                                 }
                             }
                             // May need to change DPI
@@ -717,10 +717,10 @@ namespace PridaLor.DeltaPDF
                                 }
                                 else
                                 {
-                                    using (Bitmap changeDPIImage8bpp = changeDPIImage.Clone(new Rectangle(0, 0, changeDPIImage.Width, changeDPIImage.Height), PixelFormat.Format4bppIndexed))
+                                    using (Bitmap changeDPIImage4bpp = changeDPIImage.Clone(new Rectangle(0, 0, changeDPIImage.Width, changeDPIImage.Height), PixelFormat.Format4bppIndexed))
                                     {
-                                        changeDPIImage8bpp.SetResolution(opts.DPI, opts.DPI);
-                                        changeDPIImage8bpp.Save(outputFilename, ImageFormat.Png);
+                                        changeDPIImage4bpp.SetResolution(opts.DPI, opts.DPI);
+                                        changeDPIImage4bpp.Save(outputFilename, ImageFormat.Png);
                                     }
                                 }
                             }
@@ -922,10 +922,10 @@ namespace PridaLor.DeltaPDF
                                         }
                                         else
                                         {
-                                            using (Bitmap changeDPIImage8bpp = changeDPIImage.Clone(new Rectangle(0, 0, changeDPIImage.Width, changeDPIImage.Height), PixelFormat.Format4bppIndexed))
+                                            using (Bitmap changeDPIImage4bpp = changeDPIImage.Clone(new Rectangle(0, 0, changeDPIImage.Width, changeDPIImage.Height), PixelFormat.Format4bppIndexed))
                                             {
-                                                changeDPIImage8bpp.SetResolution(opts.DPI, opts.DPI);
-                                                changeDPIImage8bpp.Save(outputFilename + ".png", ImageFormat.Png);
+                                                changeDPIImage4bpp.SetResolution(opts.DPI, opts.DPI);
+                                                changeDPIImage4bpp.Save(outputFilename + ".png", ImageFormat.Png);
                                             }
                                         }
                                     }

@@ -20,8 +20,7 @@ namespace PridaLor.DeltaPDF.Helpers
             {
                 dpdfVersion = "1.0";
             }
-            var isCompatible = SupportedDpdfVersions.Any(sv => string.Compare(sv, dpdfVersion, true) == 0);
-            return isCompatible;
+            return SupportedDpdfVersions.Any(sv => string.Compare(sv, dpdfVersion, true) == 0);
         }
     }
 }

@@ -47,8 +47,7 @@ namespace PridaLor.DeltaPDF.Helpers.Cmd
             if (eventReportingIsEnabled)
             {
                 // A null event prints an empty line.
-                var json = cmdEvent?.ToJson();
-                Console.WriteLine(json);
+                Console.WriteLine(cmdEvent?.ToJson());
             }
         }
 
@@ -105,10 +104,9 @@ namespace PridaLor.DeltaPDF.Helpers.Cmd
 
         private static Type FindEventType(string eventJson)
         {
-            var type = typeof(CommandLineToolEvent);
             // The concrete event's extra properties are ignored at this stage. JSON "null" gives
             // null.
-            var partialEvent = JsonConvert.DeserializeObject(eventJson, type) as CommandLineToolEvent;
+            var partialEvent = JsonConvert.DeserializeObject(eventJson, typeof(CommandLineToolEvent)) as CommandLineToolEvent;
 
             if (partialEvent == null)
             {
