@@ -326,8 +326,8 @@ namespace PridaLor.DeltaPDF.GUI {
     public WriteableBitmap UnchangedLayer { get => _UnchangedLayer; set { if (Equals(_UnchangedLayer, value)) return; _UnchangedLayer = value; OnPropertyChanged(nameof(UnchangedLayer)); } }
     WriteableBitmap _UnchangedLayer;
 
-    public bool InShiftMove { get => _ShiftMove; set { if (_ShiftMove == value) return; _ShiftMove = value; OnPropertyChanged(nameof(InShiftMove)); } }
-    bool _ShiftMove;
+    public bool InShiftMove { get => _InShiftMove; set { if (_InShiftMove == value) return; _InShiftMove = value; OnPropertyChanged(nameof(InShiftMove)); } }
+    bool _InShiftMove;
 
     public bool ShowPixelPick { get => _ShowPixelPick; set { if (_ShowPixelPick == value) return; _ShowPixelPick = value; OnPropertyChanged(nameof(ShowPixelPick)); } }
     bool _ShowPixelPick;
@@ -490,10 +490,7 @@ namespace PridaLor.DeltaPDF.GUI {
     /// and Freeform drawing.
     /// </summary>
     void Window_SourceInitialized(object sender, EventArgs e) {
-      var wih = new WindowInteropHelper(this);
-
-      string p = this.Settings.GetString(SECTION, PLACEMENT, string.Empty, true);
-      Placement.SetPlacement(this, p);
+      Placement.SetPlacement(this, this.Settings.GetString(SECTION, PLACEMENT, string.Empty, true));
 
       CurrentRadius = this.Settings.GetInt(SECTION, RADIUS, 1, true);
       CurrentEraseRadius = this.Settings.GetInt(SECTION, ERASERADIUS, 10, true);
@@ -559,11 +556,11 @@ namespace PridaLor.DeltaPDF.GUI {
       this.wasinverted = inverted;
       NameInTitle = name;
 
-      var tempSavePath = "";
-      if (!string.IsNullOrWhiteSpace(SavePath)) tempSavePath = Path.GetFileName(SavePath);
-      else if (!string.IsNullOrWhiteSpace(FileUtils.ZipFile)) tempSavePath = Path.GetFileName(FileUtils.ZipFile);
-      if (!string.IsNullOrWhiteSpace(tempSavePath)) tempSavePath = " (" + tempSavePath + ")";
-      Title = "DeltaPDF Viewer - " + name + tempSavePath;
+      var titleSuffix = "";
+      if (!string.IsNullOrWhiteSpace(SavePath)) titleSuffix = Path.GetFileName(SavePath);
+      else if (!string.IsNullOrWhiteSpace(FileUtils.ZipFile)) titleSuffix = Path.GetFileName(FileUtils.ZipFile);
+      if (!string.IsNullOrWhiteSpace(titleSuffix)) titleSuffix = " (" + titleSuffix + ")";
+      Title = "DeltaPDF Viewer - " + name + titleSuffix;
 
       var images = filenames.Select(filename => GetBitmapFromFile(filename));
       SetCurrentImages(images.ToArray());
@@ -645,7 +642,7 @@ namespace PridaLor.DeltaPDF.GUI {
         // With five or six images the markup entry and MarkupLayer become the same
         // WriteableBitmap, so drawing on MarkupLayer shows directly. BackupLayer is a same-sized
         // copy that Undo restores from.
-        CurrentImages[4].Image = MarkupLayer = new WriteableBitmap((BitmapSource)CurrentImages[4].Image);
+        CurrentImages[4].Image = MarkupLayer = new WriteableBitmap(CurrentImages[4].Image);
         BackupLayer = new WriteableBitmap(MarkupLayer.PixelWidth, MarkupLayer.PixelHeight, MarkupLayer.DpiX, MarkupLayer.DpiY, MarkupLayer.Format, null);
         CopyLayer(MarkupLayer, BackupLayer);
         ShowBackgroundLayerButton = true;
@@ -659,7 +656,7 @@ namespace PridaLor.DeltaPDF.GUI {
       }
       if (images.Length == 5) {
         this.RestoreMarkupResultImage = false;
-        CurrentImages[4].Image = MarkupLayer = new WriteableBitmap((BitmapSource)CurrentImages[4].Image);
+        CurrentImages[4].Image = MarkupLayer = new WriteableBitmap(CurrentImages[4].Image);
         BackupLayer = new WriteableBitmap(MarkupLayer.PixelWidth, MarkupLayer.PixelHeight, MarkupLayer.DpiX, MarkupLayer.DpiY, MarkupLayer.Format, null);
         CopyLayer(MarkupLayer, BackupLayer);
         ShowBackgroundLayerButton = true;
@@ -813,14 +810,14 @@ namespace PridaLor.DeltaPDF.GUI {
               args.Graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
               var bitmap = SliderValue < 0 ? OriginalBitmap : ModifiedBitmap;
               using (var tempdrawing = new System.Drawing.Bitmap(bitmap.Width, bitmap.Height)) {
-                using (var gfx1 = System.Drawing.Graphics.FromImage(tempdrawing)) {
-                  gfx1.Clear(System.Drawing.Color.White);
+                using (var gfx = System.Drawing.Graphics.FromImage(tempdrawing)) {
+                  gfx.Clear(System.Drawing.Color.White);
 
                   var imageAttributes = new System.Drawing.Imaging.ImageAttributes();
                   var colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                   colorMatrix.Matrix33 = (float)(SliderValue < 0 ? OriginalOpacity : ModifiedOpacity);
                   imageAttributes.SetColorMatrix(colorMatrix);
-                  gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                  gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                  0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                   for (int i = 0; i < CurrentImages.Length; ++i)
                     if (CurrentImages[i].Show) {
@@ -829,7 +826,7 @@ namespace PridaLor.DeltaPDF.GUI {
                       colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                       colorMatrix.Matrix33 = (float)CurrentImages[i].Opacity;
                       imageAttributes.SetColorMatrix(colorMatrix);
-                      gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                      gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                      0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                     }
                 }
@@ -954,14 +951,14 @@ namespace PridaLor.DeltaPDF.GUI {
               // composite; a markup layer with no opaque pixel is left out.
               var bitmap = SliderValue < 0 ? OriginalBitmap : ModifiedBitmap;
               using (var tempdrawing = new System.Drawing.Bitmap(bitmap.Width, bitmap.Height)) {
-                using (var gfx1 = System.Drawing.Graphics.FromImage(tempdrawing)) {
-                  gfx1.Clear(System.Drawing.Color.White);
+                using (var gfx = System.Drawing.Graphics.FromImage(tempdrawing)) {
+                  gfx.Clear(System.Drawing.Color.White);
 
                   var imageAttributes = new System.Drawing.Imaging.ImageAttributes();
                   var colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                   colorMatrix.Matrix33 = (float)(SliderValue < 0 ? OriginalOpacity : ModifiedOpacity);
                   imageAttributes.SetColorMatrix(colorMatrix);
-                  gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                  gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                  0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                   for (int i = 0; i < CurrentImages.Length; ++i) {
                     if (CurrentImages[i].Name == "Markup" && !CheckForAnyBits(CurrentBitmaps[i])) continue;
@@ -971,7 +968,7 @@ namespace PridaLor.DeltaPDF.GUI {
                       colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                       colorMatrix.Matrix33 = (float)CurrentImages[i].Opacity;
                       imageAttributes.SetColorMatrix(colorMatrix);
-                      gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                      gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                      0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                     }
                   }
@@ -986,20 +983,20 @@ namespace PridaLor.DeltaPDF.GUI {
             // layer onto it over a white fill.
             using (var output = new System.Drawing.Bitmap(CurrentBitmaps[0].Width, CurrentBitmaps[0].Height)) {
               output.SetResolution(CurrentBitmaps[0].HorizontalResolution, CurrentBitmaps[0].VerticalResolution);
-              using (var gfx1 = System.Drawing.Graphics.FromImage(output)) {
-                gfx1.Clear(System.Drawing.Color.White);
+              using (var gfx = System.Drawing.Graphics.FromImage(output)) {
+                gfx.Clear(System.Drawing.Color.White);
                 if (SliderValue == 0) {
                   for (int i = 0; i < CurrentImages.Length; ++i)
-                    if (CurrentImages[i].Show) gfx1.DrawImage(CurrentBitmaps[i], 0, 0, output.Width, output.Height);
+                    if (CurrentImages[i].Show) gfx.DrawImage(CurrentBitmaps[i], 0, 0, output.Width, output.Height);
                 } else {
                   var bitmap = SliderValue < 0 ? OriginalBitmap : ModifiedBitmap;
-                  gfx1.Clear(System.Drawing.Color.White);
+                  gfx.Clear(System.Drawing.Color.White);
 
                   var imageAttributes = new System.Drawing.Imaging.ImageAttributes();
                   var colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                   colorMatrix.Matrix33 = (float)(SliderValue < 0 ? OriginalOpacity : ModifiedOpacity);
                   imageAttributes.SetColorMatrix(colorMatrix);
-                  gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                  gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                  0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                   for (int i = 0; i < CurrentImages.Length; ++i)
                     if (CurrentImages[i].Show) {
@@ -1008,7 +1005,7 @@ namespace PridaLor.DeltaPDF.GUI {
                       colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                       colorMatrix.Matrix33 = (float)CurrentImages[i].Opacity;
                       imageAttributes.SetColorMatrix(colorMatrix);
-                      gfx1.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                      gfx.DrawImage(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
                                      0, 0, bitmap.Width, bitmap.Height, System.Drawing.GraphicsUnit.Pixel, imageAttributes);
                     }
                 }
@@ -1496,7 +1493,7 @@ namespace PridaLor.DeltaPDF.GUI {
     }
 
     private void Zoomer_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
-      Point orig, pt;
+      Point pt;
       Vector v;
 
       Point GetPosition() {
@@ -1624,8 +1621,7 @@ namespace PridaLor.DeltaPDF.GUI {
         e.Handled = true;
       } else if (CurrentMouseHandlingMode == MouseHandlingMode.Panning) {
         pt = GetPosition();
-        orig = m_OrigResultsCanvasMouseDownPoint;
-        v = pt - orig;
+        v = pt - m_OrigResultsCanvasMouseDownPoint;
         Zoomer.ContentOffsetX -= v.X;
         Zoomer.ContentOffsetY -= v.Y;
       } else {
@@ -1649,9 +1645,8 @@ namespace PridaLor.DeltaPDF.GUI {
     }
 
     private void Zoomer_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
-      var mods = Keyboard.Modifiers;
       // Holding Shift suppresses the double-click snap.
-      if ((mods & ModifierKeys.Shift) == 0) {
+      if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0) {
         var pt = e.GetPosition(ResultsCanvas);
         if (DoAnimation) {
           Zoomer.AnimatedSnapTo(pt);
@@ -1816,9 +1811,9 @@ namespace PridaLor.DeltaPDF.GUI {
 
     /// <summary>
     /// Tries to find, inside the selected rectangle, one offset that maps the deleted pixels onto
-    /// the added pixels. It takes the bounding box of each layer's opaque pixels. maxaddedx,
-    /// maxaddedy, maxdeletedx and maxdeletedy end as the smallest coordinates; minaddedx,
-    /// minaddedy, mindeletedx and mindeletedy end as the largest. The shift is accepted only when
+    /// the added pixels. It takes the bounding box of each layer's opaque pixels. minaddedx,
+    /// minaddedy, mindeletedx and mindeletedy end as the smallest coordinates; maxaddedx,
+    /// maxaddedy, maxdeletedx and maxdeletedy end as the largest. The shift is accepted only when
     /// both corners move by the same amount, i.e. both boxes have the same size.
     /// </summary>
     bool AutoShift(ref Point offset) {
@@ -1829,29 +1824,29 @@ namespace PridaLor.DeltaPDF.GUI {
       // Selection rectangle taken from the drag border and converted from canvas units to layer
       // pixels; the drag border must still hold the selected area when this runs.
       var selectionbounds = new Int32Rect((int)(Canvas.GetLeft(DragZoomBorder) * scalerx), (int)(Canvas.GetTop(DragZoomBorder) * scalery), (int)(DragZoomBorder.Width * scalerx), (int)(DragZoomBorder.Height * scalery));
-      int maxdeletedx = int.MaxValue;
-      int mindeletedx = int.MinValue;
-      int maxaddedx = int.MaxValue;
-      int minaddedx = int.MinValue;
-      int maxdeletedy = int.MaxValue;
-      int mindeletedy = int.MinValue;
-      int maxaddedy = int.MaxValue;
-      int minaddedy = int.MinValue;
+      int mindeletedx = int.MaxValue;
+      int maxdeletedx = int.MinValue;
+      int minaddedx = int.MaxValue;
+      int maxaddedx = int.MinValue;
+      int mindeletedy = int.MaxValue;
+      int maxdeletedy = int.MinValue;
+      int minaddedy = int.MaxValue;
+      int maxaddedy = int.MinValue;
       for (int x = selectionbounds.X, xend = selectionbounds.X + selectionbounds.Width; x < xend; ++x) {
         for (int y = selectionbounds.Y, yend = selectionbounds.Y + selectionbounds.Height; y < yend; ++y) {
-          var p1 = AddedLayer.GetPixel(x, y);
-          if (p1.A != 0) {
-            if (x < maxaddedx) maxaddedx = x;
-            if (x > minaddedx) minaddedx = x;
-            if (y < maxaddedy) maxaddedy = y;
-            if (y > minaddedy) minaddedy = y;
+          var addedPixel = AddedLayer.GetPixel(x, y);
+          if (addedPixel.A != 0) {
+            if (x < minaddedx) minaddedx = x;
+            if (x > maxaddedx) maxaddedx = x;
+            if (y < minaddedy) minaddedy = y;
+            if (y > maxaddedy) maxaddedy = y;
           }
-          var p2 = DeletedLayer.GetPixel(x, y);
-          if (p2.A != 0) {
-            if (x < maxdeletedx) maxdeletedx = x;
-            if (x > mindeletedx) mindeletedx = x;
-            if (y < maxdeletedy) maxdeletedy = y;
-            if (y > mindeletedy) mindeletedy = y;
+          var deletedPixel = DeletedLayer.GetPixel(x, y);
+          if (deletedPixel.A != 0) {
+            if (x < mindeletedx) mindeletedx = x;
+            if (x > maxdeletedx) maxdeletedx = x;
+            if (y < mindeletedy) mindeletedy = y;
+            if (y > maxdeletedy) maxdeletedy = y;
           }
         }
       }
@@ -1859,10 +1854,10 @@ namespace PridaLor.DeltaPDF.GUI {
       // offset.X becomes +10, moving deleted content right onto the added content. When neither
       // layer has an opaque pixel in the selection, both differences are 0 and the method reports
       // success with a zero offset.
-      var x0 = maxdeletedx - maxaddedx;
-      var x1 = mindeletedx - minaddedx;
-      var y0 = maxdeletedy - maxaddedy;
-      var y1 = mindeletedy - minaddedy;
+      var x0 = mindeletedx - minaddedx;
+      var x1 = maxdeletedx - maxaddedx;
+      var y0 = mindeletedy - minaddedy;
+      var y1 = maxdeletedy - maxaddedy;
       AddedLayer.Unlock();
       DeletedLayer.Unlock();
       // offset is adjusted in place; EnterCmd_Executed starts it at (0, 0), so it ends as the
@@ -1910,19 +1905,19 @@ namespace PridaLor.DeltaPDF.GUI {
 
       // Each ring of radius r visits 8 * r pixels, e.g. 8 at radius 1 and 120 at radius 15.
       for (int radius = 1; radius < 16; ++radius) {
-        var i1 = radius;
-        var i2 = radius;
-        var ix = 0;
-        var iy = 0;
+        var startOffsetX = radius;
+        var offsetX = radius;
+        var startOffsetY = 0;
+        var offsetY = 0;
         var i = 0;
         do {
-          if (bitmap.GetPixel(x + i2, y + iy).A != 0) {
-            points.Add(new Point(x + i2, y + iy));
+          if (bitmap.GetPixel(x + offsetX, y + offsetY).A != 0) {
+            points.Add(new Point(x + offsetX, y + offsetY));
           }
-          if (Math.Abs(i2 + deltas[i]) > radius || Math.Abs(iy + deltas[i + 1]) > radius) i += 2;
-          i2 += deltas[i];
-          iy += deltas[i + 1];
-        } while (i2 != i1 || iy != ix);
+          if (Math.Abs(offsetX + deltas[i]) > radius || Math.Abs(offsetY + deltas[i + 1]) > radius) i += 2;
+          offsetX += deltas[i];
+          offsetY += deltas[i + 1];
+        } while (offsetX != startOffsetX || offsetY != startOffsetY);
       }
 
       if (points.Any()) {
@@ -1955,9 +1950,9 @@ namespace PridaLor.DeltaPDF.GUI {
         var foundfillcolor = false;
         for (int x = 0; x < UnchangedLayer.PixelWidth && !foundfillcolor; ++x) {
           for (int y = 0; y < UnchangedLayer.PixelHeight && !foundfillcolor; ++y) {
-            var px1 = UnchangedLayer.GetPixel(x, y);
-            if (px1.A != 0) {
-              fillColor = px1;
+            var pixel = UnchangedLayer.GetPixel(x, y);
+            if (pixel.A != 0) {
+              fillColor = pixel;
               foundfillcolor = true;
             }
           }
@@ -1965,17 +1960,17 @@ namespace PridaLor.DeltaPDF.GUI {
         var scalerx = DeletedLayer.PixelWidth / DeletedLayer.Width;
         var scalery = DeletedLayer.PixelHeight / DeletedLayer.Height;
         var selectionbounds = new Int32Rect((int)(Canvas.GetLeft(DragZoomBorder) * scalerx), (int)(Canvas.GetTop(DragZoomBorder) * scalery), (int)(DragZoomBorder.Width * scalerx), (int)(DragZoomBorder.Height * scalery));
-        int okX, okY;
+        int pixelOffsetX, pixelOffsetY;
         // With scaleoffset true the points are in canvas units and the offset is converted to
         // pixels. For example, an offset of (10, -4) at a ratio of 3.125 gives (31, -12) after
         // truncation toward zero. AutoShift already yields pixel offsets, so it passes false.
         if (scaleoffset) {
           var offset = topoint - frompoint;
-          okX = (int)(offset.X * scalerx);
-          okY = (int)(offset.Y * scalery);
+          pixelOffsetX = (int)(offset.X * scalerx);
+          pixelOffsetY = (int)(offset.Y * scalery);
         } else {
-          okX = (int)(topoint.X - frompoint.X);
-          okY = (int)(topoint.Y - frompoint.Y);
+          pixelOffsetX = (int)(topoint.X - frompoint.X);
+          pixelOffsetY = (int)(topoint.Y - frompoint.Y);
         }
         // The whole selection in DeletedLayer is cleared first, so the move loop below has to read
         // the source pixels from BackupDeletedLayer.
@@ -1986,12 +1981,12 @@ namespace PridaLor.DeltaPDF.GUI {
         }
         for (int x = selectionbounds.X, x1 = selectionbounds.X + selectionbounds.Width; x < x1; ++x) {
           for (int y = selectionbounds.Y, y1 = selectionbounds.Y + selectionbounds.Height; y < y1; ++y) {
-            var px1 = BackupDeletedLayer.GetPixel(x, y);
-            if (px1.A != 0) {
-              if (AddedLayer.GetPixel(x + okX, y + okY).A != 0) {
-                UnchangedLayer.SetPixel(x + okX, y + okY, fillColor);
+            var sourcePixel = BackupDeletedLayer.GetPixel(x, y);
+            if (sourcePixel.A != 0) {
+              if (AddedLayer.GetPixel(x + pixelOffsetX, y + pixelOffsetY).A != 0) {
+                UnchangedLayer.SetPixel(x + pixelOffsetX, y + pixelOffsetY, fillColor);
               } else {
-                DeletedLayer.SetPixel(x + okX, y + okY, px1);
+                DeletedLayer.SetPixel(x + pixelOffsetX, y + pixelOffsetY, sourcePixel);
               }
             }
           }
@@ -2196,17 +2191,13 @@ namespace PridaLor.DeltaPDF.GUI {
     /// </summary>
     private void OnSliderValueChanged() {
       if (CurrentImages.Length == 6) {
-        var background = CurrentImages[0];
-        var addedlayer = CurrentImages[1];
         CurrentImages[2].Opacity = CurrentImages[3].Opacity = DifferencesOpacity;
-        addedlayer.Opacity = background.Opacity = DifferencesOpacity;
+        CurrentImages[1].Opacity = CurrentImages[0].Opacity = DifferencesOpacity;
         CurrentImages[5].Opacity = SliderIncludesHighlights ? DifferencesOpacity : 1.0;
         CurrentImages[4].Opacity = SliderIncludesMarkup ? DifferencesOpacity : 1.0;
       } else if (CurrentImages.Length == 5) {
-        var background = CurrentImages[0];
-        var addedlayer = CurrentImages[1];
         CurrentImages[2].Opacity = CurrentImages[3].Opacity = DifferencesOpacity;
-        addedlayer.Opacity = background.Opacity = DifferencesOpacity;
+        CurrentImages[1].Opacity = CurrentImages[0].Opacity = DifferencesOpacity;
         CurrentImages[4].Opacity = SliderIncludesMarkup ? DifferencesOpacity : 1.0;
       } else if (CurrentImages.Length == 2) {
         CurrentImages[0].Opacity = DifferencesOpacity;

@@ -31,10 +31,10 @@ namespace PridaLor.DeltaPDF.GUI.Utils
             {
                 // Holds whether the value flips, so the event fires only on a real change and not
                 // on every assignment.
-                Boolean oldValue = hasChanges != value;
+                Boolean changed = hasChanges != value;
                 this.hasChanges = value;
 
-                if (oldValue)
+                if (changed)
                     this.HasChangedValueChanged?.Invoke(this, EventArgs.Empty);
             }
         }
