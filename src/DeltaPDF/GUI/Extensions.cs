@@ -55,14 +55,14 @@ namespace PridaLor.DeltaPDF.GUI
         /// </summary>
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool visibility = true;
+            bool visible = true;
             foreach (object value in values)
             {
-                if (value is bool) { visibility &= (bool)value; }
-                else if (value == DependencyProperty.UnsetValue || value == null) { visibility = false; }
+                if (value is bool) { visible &= (bool)value; }
+                else if (value == DependencyProperty.UnsetValue || value == null) { visible = false; }
             }
-            if (parameter != null) { return visibility ? Visibility.Visible : Visibility.Hidden; }
-            return visibility ? Visibility.Visible : Visibility.Collapsed;
+            if (parameter != null) { return visible ? Visibility.Visible : Visibility.Hidden; }
+            return visible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
@@ -104,13 +104,13 @@ namespace PridaLor.DeltaPDF.GUI
         /// </summary>
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool visibility = true;
+            bool visible = true;
             foreach (object value in values)
             {
-                if (value is bool) { visibility &= (bool)value; }
+                if (value is bool) { visible &= (bool)value; }
             }
-            if (parameter != null) { return visibility ? Visibility.Hidden : Visibility.Visible; }
-            return visibility ? Visibility.Collapsed : Visibility.Visible;
+            if (parameter != null) { return visible ? Visibility.Hidden : Visibility.Visible; }
+            return visible ? Visibility.Collapsed : Visibility.Visible;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)

@@ -47,8 +47,8 @@ namespace PridaLor.DeltaPDF.GUI {
         }
 
         public static void SetPreview(Button obj, string filename, int size) {
-            var so = ShellFile.FromFilePath(filename);
-            so.Thumbnail.FormatOption = ShellThumbnailFormatOption.ThumbnailOnly;
+            var shellFile = ShellFile.FromFilePath(filename);
+            shellFile.Thumbnail.FormatOption = ShellThumbnailFormatOption.ThumbnailOnly;
 
             System.Drawing.Bitmap shellThumb;
             int height;
@@ -57,7 +57,7 @@ namespace PridaLor.DeltaPDF.GUI {
             // Only InvalidOperationException is swallowed, and it leaves the button's picture and
             // size unchanged.
             try {
-                shellThumb = so.Thumbnail.MediumBitmap;
+                shellThumb = shellFile.Thumbnail.MediumBitmap;
 
                 // The longer side becomes size and the other is scaled to keep the aspect ratio,
                 // truncated by integer division; a 256x128 thumbnail with size 100 gives width 100
@@ -91,7 +91,7 @@ namespace PridaLor.DeltaPDF.GUI {
             catch (InvalidOperationException) {
             }
             finally {
-                so.Dispose();
+                shellFile.Dispose();
             }
         }
 

@@ -32,10 +32,10 @@ namespace PridaLor.DeltaPDF.GUI
             PDFViewer.ZoomMode = PDFZoomMode.FitPage;
             // The same opaque color is used for both page borders and the control background, so
             // the borders blend into the surrounding area.
-            var nonStarterColor = Color.FromArgb(255, 255, 229);
-            PDFViewer.PageBorderColor = nonStarterColor;
-            PDFViewer.ActivePageBorderColor = nonStarterColor;
-            ((System.Windows.Forms.Control)PDFViewer).BackColor = nonStarterColor;
+            var backgroundColor = Color.FromArgb(255, 255, 229);
+            PDFViewer.PageBorderColor = backgroundColor;
+            PDFViewer.ActivePageBorderColor = backgroundColor;
+            ((System.Windows.Forms.Control)PDFViewer).BackColor = backgroundColor;
         }
     }
 }

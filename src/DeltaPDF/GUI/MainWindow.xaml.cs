@@ -306,14 +306,14 @@ namespace PridaLor.DeltaPDF.GUI
 				LicenseGood = (bool)licensing.InvokeMember("IsLicensed", flags, null, null, new object[] { interophelper.Handle, false });
 			}
 
-			var first = 0;
+			var tabIndex = 0;
 
 			foreach(var processor in Processors.OrderBy(p => p.Order))
 			{
 				// Index follows the same Order sequence in which tabs are added, so it equals the
 				// tab's position. OnSelectedIndexChanged relies on that to match a processor to
 				// SelectedIndex.
-				processor.Index = first++;
+				processor.Index = tabIndex++;
 				var item = new TabItem()
 				{
 					Content = processor.TabPage,
@@ -378,13 +378,13 @@ namespace PridaLor.DeltaPDF.GUI
 			{
 				using (UpdateManager mgr = new UpdateManager(Properties.Settings.Default.UpdateUrl))
 				{
-					var x = await mgr.CheckForUpdate();
-					if (x.ReleasesToApply.Any())
+					var updateInfo = await mgr.CheckForUpdate();
+					if (updateInfo.ReleasesToApply.Any())
 					{
 						UpdateVersion = String.Format("{0}.{1}.{2}",
-							x.FutureReleaseEntry.Version.Version.Major,
-							x.FutureReleaseEntry.Version.Version.Minor,
-							x.FutureReleaseEntry.Version.Version.Build);
+							updateInfo.FutureReleaseEntry.Version.Version.Major,
+							updateInfo.FutureReleaseEntry.Version.Version.Minor,
+							updateInfo.FutureReleaseEntry.Version.Version.Build);
 
 						HasUpdate = true;
 					}

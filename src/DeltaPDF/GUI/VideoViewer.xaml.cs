@@ -330,8 +330,7 @@ namespace PridaLor.DeltaPDF.GUI
         {
             if (settings != null)
             {
-                string s = settings.GetString(SECTION_NAME, PLACEMENT, string.Empty, true);
-                Placement.SetPlacement(this, s);
+                Placement.SetPlacement(this, settings.GetString(SECTION_NAME, PLACEMENT, string.Empty, true));
             }
 
             SetTopics("DeltaPDF Help", "Introduction", "Overview");
@@ -403,12 +402,12 @@ namespace PridaLor.DeltaPDF.GUI
         private HelpFile FindVideo(HelpFile selitem)
         {
             var allitems = HelpFiles.HelpFiles.Flatten(m => m.SubHelp);
-            var hfun = selitem;
-            while ((hfun != null) && string.IsNullOrEmpty(hfun.Filename))
+            var found = selitem;
+            while ((found != null) && string.IsNullOrEmpty(found.Filename))
             {
-                hfun = allitems.FirstOrDefault(x => x.SubHelp.Contains(hfun));
+                found = allitems.FirstOrDefault(x => x.SubHelp.Contains(found));
             }
-            return hfun;
+            return found;
         }
 
         /// <summary>
@@ -417,12 +416,12 @@ namespace PridaLor.DeltaPDF.GUI
         private HelpFile FindText(HelpFile selitem)
         {
             var allitems = HelpFiles.HelpFiles.Flatten(m => m.SubHelp);
-            var hfun = selitem;
-            while ((hfun != null) && string.IsNullOrEmpty(hfun.Text))
+            var found = selitem;
+            while ((found != null) && string.IsNullOrEmpty(found.Text))
             {
-                hfun = allitems.FirstOrDefault(x => x.SubHelp.Contains(hfun));
+                found = allitems.FirstOrDefault(x => x.SubHelp.Contains(found));
             }
-            return hfun;
+            return found;
         }
 
         public void SelectionChanged(HelpFile selitem)
@@ -431,8 +430,8 @@ namespace PridaLor.DeltaPDF.GUI
             // own, so this avoids running the same work twice.
             if (inselectionchange) return;
 
-            var hfun = FindVideo(selitem);
-            if (hfun == null)
+            var videoItem = FindVideo(selitem);
+            if (videoItem == null)
             {
                 ShowMedia = false;
 
@@ -447,7 +446,7 @@ namespace PridaLor.DeltaPDF.GUI
                 return;
             }
 
-            string vidsrc = Path.Combine(videopath, hfun.Filename);
+            string vidsrc = Path.Combine(videopath, videoItem.Filename);
             // A sibling that uses the same video does not reload the source; it only seeks to its
             // own Offset.
             if (vidsrc != VideoSource)
@@ -556,8 +555,7 @@ namespace PridaLor.DeltaPDF.GUI
             if (settings != null)
             {
                 // Saved here and restored in Window_Loaded under the same section and key.
-                string s = Placement.GetPlacement(this);
-                settings.PutString(SECTION_NAME, PLACEMENT, s, true);
+                settings.PutString(SECTION_NAME, PLACEMENT, Placement.GetPlacement(this), true);
             }
         }
 

@@ -332,49 +332,49 @@ namespace PridaLor.DeltaPDF.GUI
          // Loaded runs again each time the control is shown again, but the handlers are added once.
          if (_valueChangedHandlersAdded) return;
          _valueChangedHandlersAdded = true;
-         var dependencyPropertyDescriptor1 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.TextBox.TextProperty, typeof(System.Windows.Controls.TextBox));
-         dependencyPropertyDescriptor1.AddValueChanged(Input1, (a, b) =>
+         var valueOneTextDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.TextBox.TextProperty, typeof(System.Windows.Controls.TextBox));
+         valueOneTextDescriptor.AddValueChanged(Input1, (a, b) =>
          {
             // The property setter suppresses its own notification when the text is unchanged, but
             // the host callback below still runs on every change the descriptor reports.
-            ValueOne = (string)dependencyPropertyDescriptor1.GetValue(Input1);
+            ValueOne = (string)valueOneTextDescriptor.GetValue(Input1);
             if (ValueOneChanged != null) ValueOneChanged(ValueOne);
          });
 
-         var dependencyPropertyDescriptor2 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.TextBox.TextProperty, typeof(System.Windows.Controls.TextBox));
-         dependencyPropertyDescriptor2.AddValueChanged(Input2, (a, b) =>
+         var valueTwoTextDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.TextBox.TextProperty, typeof(System.Windows.Controls.TextBox));
+         valueTwoTextDescriptor.AddValueChanged(Input2, (a, b) =>
          {
-            ValueTwo = (string)dependencyPropertyDescriptor2.GetValue(Input2);
+            ValueTwo = (string)valueTwoTextDescriptor.GetValue(Input2);
             if (ValueTwoChanged != null) ValueTwoChanged(ValueTwo);
          });
 
-         var dependencyPropertyDescriptor3 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
-         dependencyPropertyDescriptor3.AddValueChanged(IgnoreSizeDifferencesCheckbox, (a, b) =>
+         var ignoreSizeDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
+         ignoreSizeDescriptor.AddValueChanged(IgnoreSizeDifferencesCheckbox, (a, b) =>
          {
             // The unboxing cast needs IsChecked to hold true or false. These checkboxes are
             // expected to stay two-state, since a null state would throw here.
-            IgnoreSizeDifferences = (bool)dependencyPropertyDescriptor3.GetValue(IgnoreSizeDifferencesCheckbox);
+            IgnoreSizeDifferences = (bool)ignoreSizeDescriptor.GetValue(IgnoreSizeDifferencesCheckbox);
             if (IgnoreSizeDifferencesChanged != null) IgnoreSizeDifferencesChanged(IgnoreSizeDifferences);
          });
 
-         var dependencyPropertyDescriptor4 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
-         dependencyPropertyDescriptor4.AddValueChanged(IgnoreTimestampDifferencesCheckbox, (a, b) =>
+         var ignoreTimestampDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
+         ignoreTimestampDescriptor.AddValueChanged(IgnoreTimestampDifferencesCheckbox, (a, b) =>
          {
-            IgnoreTimestampDifferences = (bool)dependencyPropertyDescriptor4.GetValue(IgnoreTimestampDifferencesCheckbox);
+            IgnoreTimestampDifferences = (bool)ignoreTimestampDescriptor.GetValue(IgnoreTimestampDifferencesCheckbox);
             if (IgnoreTimestampDifferencesChanged != null) IgnoreTimestampDifferencesChanged(IgnoreTimestampDifferences);
          });
 
-         var dependencyPropertyDescriptor5 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
-         dependencyPropertyDescriptor5.AddValueChanged(InvertCheckbox, (a, b) =>
+         var invertDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
+         invertDescriptor.AddValueChanged(InvertCheckbox, (a, b) =>
          {
-            InvertOutput = (bool)dependencyPropertyDescriptor5.GetValue(InvertCheckbox);
+            InvertOutput = (bool)invertDescriptor.GetValue(InvertCheckbox);
             if (InvertOutputChanged != null) InvertOutputChanged(InvertOutput);
          });
 
-         var dependencyPropertyDescriptor6 = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
-         dependencyPropertyDescriptor6.AddValueChanged(ShowHighlightsCheckbox, (a, b) =>
+         var showHighlightsDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, typeof(System.Windows.Controls.CheckBox));
+         showHighlightsDescriptor.AddValueChanged(ShowHighlightsCheckbox, (a, b) =>
          {
-            ShowHighlights = (bool)dependencyPropertyDescriptor6.GetValue(ShowHighlightsCheckbox);
+            ShowHighlights = (bool)showHighlightsDescriptor.GetValue(ShowHighlightsCheckbox);
             if (ShowHighlightsChanged != null) ShowHighlightsChanged(ShowHighlights);
          });
       }
