@@ -959,7 +959,7 @@ namespace PridaLor.DeltaPDF
         /// </summary>
         public static int SaveResultsAsDPDF(System.Collections.Generic.IEnumerable<ComparisonResults> results, string output, IProcessor processor)
         {
-            // Image streams are closed after the save, or in the catch below when it fails.
+            // Image streams are closed once the save is done, whether or not it succeeds.
             var streamsCreated = new List<Stream>();
             try
             {
@@ -1048,17 +1048,18 @@ namespace PridaLor.DeltaPDF
                         archive.SaveTo(stream);
 
                         stream.Flush();
-
-                        streamsCreated.Apply(s => s.Close());
                     }
                 }
                 return 0;
             }
             catch (Exception e)
             {
-                streamsCreated.Apply(s => s.Close());
                 LogHelper.ReportError("Unable to save the results as a DPDF file.", e.ToString());
                 return 1;
+            }
+            finally
+            {
+                streamsCreated.Apply(s => s.Close());
             }
         }
 
