@@ -976,9 +976,9 @@ namespace PridaLor.DeltaPDF.Processors
                 var numpages1 = bookmarkedPDF1.GetNumberOfPages(token1);
                 var numpages2 = bookmarkedPDF1.GetNumberOfPages(token2);
 
-                // A null or empty bookmark list forces the fallback, and so does a list that the
-                // filter below leaves empty, when every bookmark is nested.
-                if (pagenames1 == null || pagenames2 == null || pagenames1.Length == 0 || pagenames2.Length == 0)
+                // A null or empty bookmark list forces the fallback, and so does one whose
+                // bookmarks are all nested, which the filter below leaves empty.
+                if (pagenames1 == null || pagenames2 == null)
                     return false;
 
                 // Only bookmark names without "/" count. Nested entries are expected to carry "/"
