@@ -1553,10 +1553,10 @@ namespace PridaLor.DeltaPDF.GUI {
           // example, a drag of 50.7 with radius 3 fills radius 53 and then clears radius 46 back
           // to transparent.
           // The distance is turned from canvas units into markup pixels, as the centre is.
-          var len = Point.Subtract(pt, m_OrigResultsCanvasMouseDownPoint).Length * MarkupLayer.PixelWidth / MarkupLayer.Width;
+          var xRatio = MarkupLayer.PixelWidth / MarkupLayer.Width;
+          var len = Point.Subtract(pt, m_OrigResultsCanvasMouseDownPoint).Length * xRatio;
           var outerradius = (int)(len + CurrentRadius);
           var innerradius = (int)(len - CurrentRadius) - 1;
-          var xRatio = MarkupLayer.PixelWidth / MarkupLayer.Width;
           var yRatio = MarkupLayer.PixelHeight / MarkupLayer.Height;
           int fromX = (int)(xRatio * m_OrigResultsCanvasMouseDownPoint.X);
           int fromY = (int)(yRatio * m_OrigResultsCanvasMouseDownPoint.Y);
