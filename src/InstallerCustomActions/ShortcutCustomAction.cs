@@ -120,22 +120,14 @@ namespace InstallerCustomActions
                             {
                                 return o.ToString();
                             }
-                            else
-                            {
-                                return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                            }
-                        }
-                        else
-                        {
-                            return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     Context.LogMessage(string.Format("Exception:\r\n{0}", ex));
-                    return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 }
+                return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             }
         }
 
